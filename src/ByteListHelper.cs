@@ -1,0 +1,62 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+
+namespace PelnoNor
+{
+public class ByteListHelper
+{
+
+        /// <summary>
+        /// Takes everything from startIndex to the end; a startIndex past the end gives an empty
+        /// list.
+        /// </summary>
+        public static List<byte> SubByteList(List<byte> bytelist, int startIndex)
+        {
+            return SubByteList(bytelist, startIndex, bytelist.Count - startIndex);
+        }
+
+        /// <summary>
+        /// Returns a new list; the input is never modified. Example: 10 bytes, start 2, length 3
+        /// gives bytes 2..4.
+        /// </summary>
+        public static List<byte> SubByteList(List<byte> bytelist, int startIndex, int length)
+        {
+            List<byte> x = new List<byte>();
+            x.Clear();
+
+            /* write it delimited by the startindex */
+            if (bytelist.Count > 0 && startIndex < bytelist.Count && bytelist.Count > length)
+            {
+                x.AddRange(bytelist);
+                x.RemoveRange(0, startIndex);
+
+                /* remove anything after length  */
+                if(x.Count > length)
+                {
+                    x.RemoveRange(length, x.Count - length);
+                }
+
+            }
+            else 
+            {
+                // When length is not smaller than the source count, the whole source is returned
+                // unsliced, and startIndex is ignored.
+                if (bytelist.Count == 0 || startIndex >= bytelist.Count)
+                {
+                    
+                }
+                else
+                {
+                    x.AddRange(bytelist);
+                }
+            }
+            
+            return x;
+        }
+
+        
+
+    }
+}
