@@ -487,7 +487,7 @@ namespace PelnoNor
 
         private void Internal_HeartbeatReply(byte[] packet)
         {
-            int pktPos = POS_PKTINFO;
+            int pktPos = POS_MSG_START;
             DateTime eventTime = PacketExtractDateTime(ref packet, ref pktPos);
 
             byte Alarms = packet[pktPos];
@@ -519,7 +519,7 @@ namespace PelnoNor
 
         private void Internal_GetFixedSystemReply(byte[] packet)
         {
-            int pktPos = POS_PKTINFO;
+            int pktPos = POS_MSG_START;
             // Minor version is printed as two digits, so bytes 2 and 5 give "2.05". Hardware
             // version is printed as lowercase hex after 'Q'.
             string firmwareVersion = string.Format("{0}.{1:00}",packet[pktPos++],packet[pktPos++]);
@@ -557,7 +557,7 @@ namespace PelnoNor
 
         private void Internal_ReadErrorLog(byte[] packet)
         {
-            int pktPos = POS_PKTINFO;
+            int pktPos = POS_MSG_START;
 
             byte reportCount = packet[pktPos++];
             byte position = 0;
@@ -597,7 +597,7 @@ namespace PelnoNor
 
         private void Internal_GetRTCCalibReply(byte[] packet)
         {
-            int pktPos = POS_PKTINFO;
+            int pktPos = POS_MSG_START;
             byte status = packet[pktPos++];
 
             UInt32 lowerWord = PacketExtractUInt32(ref packet, ref pktPos);
@@ -617,7 +617,7 @@ namespace PelnoNor
 
         private void Internal_GetRunHoursReply(byte[] packet)
         {
-            int pktPos = POS_PKTINFO;
+            int pktPos = POS_MSG_START;
             UInt32 totalMinutes = PacketExtractUInt32(ref packet, ref pktPos);
             // The run timer counts in 6 minute units, so 240 counts make one day, 10 counts make
             // one hour and the remainder times 6 gives the minutes. Example: 1234 counts gives 5
@@ -640,7 +640,7 @@ namespace PelnoNor
         
         private void Internal_WorkshopGetDiags(byte[] packet)
         {
-            int pktPos = POS_PKTINFO;
+            int pktPos = POS_MSG_START;
 
             // Get string length 
             UInt16 logLength = PacketExtractUInt16(ref packet,ref pktPos);

@@ -135,7 +135,7 @@ namespace PelnoNor
                 digfilt = packet[index++];
             }
 
-            RaiseEvent(PacketReadDICFGReply, new object[] { result, port, polarity, digfilt });
+            RaiseEvent(PacketReadDIPropsReply, new object[] { result, port, polarity, digfilt });
         }
 
         private void Internal_WriteDIProps(Byte[] packet)
@@ -145,7 +145,7 @@ namespace PelnoNor
             Byte port = packet[index++];
             Byte result = packet[index++];
 
-            RaiseEvent(PacketWriteDICFGReply, new object[] { result, port });
+            RaiseEvent(PacketWriteDIPropsReply, new object[] { result, port });
         }
 
         private void Internal_ReadDIName(Byte[] packet)

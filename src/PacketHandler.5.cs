@@ -28,7 +28,7 @@ namespace PelnoNor
                 CalibrationTime = packet[bptr++];
             }
 
-            RaiseEvent(PacketReadAICalibration, new object[] { flags, channel, CalibrationData, CalibrationTime });
+            RaiseEvent(PacketReadAICalibrationReply, new object[] { flags, channel, CalibrationData, CalibrationTime });
 
         }
         /// <summary>
@@ -52,7 +52,7 @@ namespace PelnoNor
                 CalibrationTime = packet[bptr++];
             }
 
-            RaiseEvent(PacketReadAOCalibration, new object[] { flags, channel, CalibrationData, CalibrationTime });
+            RaiseEvent(PacketReadAOCalibrationReply, new object[] { flags, channel, CalibrationData, CalibrationTime });
 
         }
 
@@ -69,7 +69,7 @@ namespace PelnoNor
             byte channel = packet[bptr++];
             byte flags = packet[bptr++];
 
-            RaiseEvent(PacketWriteAICalibration, new object[] { flags, channel });
+            RaiseEvent(PacketWriteAICalibrationReply, new object[] { flags, channel });
         }
         /// <summary>
         /// Handle Write AO Calibration Packets
@@ -83,7 +83,7 @@ namespace PelnoNor
             byte channel = packet[bptr++];
             byte flags = packet[bptr++];
 
-            RaiseEvent(PacketWriteAOCalibration, new object[] { flags, channel });
+            RaiseEvent(PacketWriteAOCalibrationReply, new object[] { flags, channel });
 
         }
 
@@ -108,7 +108,7 @@ namespace PelnoNor
                 logType = packet[bptr++];
             }
 
-            RaiseEvent(this.PacketReadPCLoggingConfig, new object[] { flags, channel, Period, Profiles, logType });
+            RaiseEvent(this.PacketReadPCLoggingConfigReply, new object[] { flags, channel, Period, Profiles, logType });
         }
 
         private void Internal_WritePCLoggingConf(byte[] packet)
@@ -118,7 +118,7 @@ namespace PelnoNor
             byte channel = packet[bptr++];
             byte flags = packet[bptr++];
 
-            RaiseEvent(this.PacketWritePCLoggingConfig, new object[] { flags, channel });
+            RaiseEvent(this.PacketWritePCLoggingConfigReply, new object[] { flags, channel });
         }
 
         /// <summary>
@@ -137,7 +137,7 @@ namespace PelnoNor
         private void Internal_ClearDataLoggingConfig(byte[] packet)
         {
             //58 06 06 ff FF 3B FE FD 0F 86 01 FF 97
-            RaiseEvent(this.PacketClearDataLoggingConfig, null);
+            RaiseEvent(this.PacketClearDataLoggingConfiguration, null);
         }
 
         /// <summary>

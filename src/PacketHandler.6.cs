@@ -1,12 +1,15 @@
 using System;
 using System.Runtime.CompilerServices;
-using USBCS;
 
 namespace PelnoNor
 {
     public partial class PacketHandler
     {
         #region Events
+        private PacketApplicationWriteP2PModeConfigurationDelegate dl;
+        private PacketReplyFailureDelegate dm;
+        private USBDisconnectedDelegate dn;
+
         /// <summary>
         /// The add and remove accessors are synchronized on the instance, so subscribing from
         /// several threads cannot lose handlers.
@@ -51,7 +54,7 @@ namespace PelnoNor
 
             // Values are passed positionally in an object array, so subscribers rely on this exact
             // order and on these types.
-            RaiseEvent(cn, new object[] { replyStatus, dataSourceCount, commandDestCount, msTimeout });
+            RaiseEvent(PacketApplicationReadECANConfigReply, new object[] { replyStatus, dataSourceCount, commandDestCount, msTimeout });
         }
         void Internal_WriteECANConfig(byte[] packet)
         {
@@ -64,7 +67,7 @@ namespace PelnoNor
             int position = 24;
             byte replyStatus = packet[position++];
 
-            RaiseEvent(co, new object[] { replyStatus });
+            RaiseEvent(PacketApplicationWriteECANConfigReply, new object[] { replyStatus });
         }
         void Internal_ReadAddressBook(byte[] packet)
         {
@@ -98,7 +101,7 @@ namespace PelnoNor
                 }
             }
 
-            RaiseEvent(cp, new object[] { replyStatus, userName, destination, supportsSpecialOptions });
+            RaiseEvent(PacketApplicationReadAddressBook, new object[] { replyStatus, userName, destination, supportsSpecialOptions });
         }
         void Internal_WriteAddressBook(byte[] packet)
         {
@@ -111,7 +114,7 @@ namespace PelnoNor
             int position = 24;
             byte replyStatus = packet[position++];
 
-            RaiseEvent(cq, new object[] { replyStatus });
+            RaiseEvent(PacketApplicationWriteAddressBook, new object[] { replyStatus });
         }
         void Internal_TestAddressBook(byte[] packet)
         {
@@ -124,7 +127,7 @@ namespace PelnoNor
             int position = 24;
             byte replyStatus = packet[position++];
 
-            RaiseEvent(cr, new object[] { replyStatus });
+            RaiseEvent(PacketApplicationTestAddressBook, new object[] { replyStatus });
         }
         void Internal_ReadDigitalAlarmConfig(byte[] packet)
         {
@@ -175,7 +178,7 @@ namespace PelnoNor
             // other type, including null or an int, leaves the device at 0. The same rule applies
             // in every handler that reports a logical device.
             if (mUserData is byte) logicalDevice = Convert.ToByte(mUserData);
-            RaiseEvent(cs, new object[] { replyStatus, logicalDevice, controlFlags, escInfo, snapUserId, snapDestIndex });
+            RaiseEvent(PacketApplicationReadDigitalInputAlarms, new object[] { replyStatus, logicalDevice, controlFlags, escInfo, snapUserId, snapDestIndex });
         }
         void Internal_WriteDigitalAlarmConfig(byte[] packet)
         {
@@ -190,7 +193,7 @@ namespace PelnoNor
             byte logicalDevice = 0;
             if (mUserData is byte) logicalDevice = Convert.ToByte(mUserData);
 
-            RaiseEvent(ct, new object[] { replyStatus, logicalDevice });
+            RaiseEvent(PacketApplicationWriteDigitalInputAlarms, new object[] { replyStatus, logicalDevice });
         }
         void Internal_ReadDigitalAlarmStates(byte[] packet)
         {
@@ -225,7 +228,7 @@ namespace PelnoNor
                 }
             }
 
-            RaiseEvent(cu, new object[] { replyStatus, escalationState });
+            RaiseEvent(PacketApplicationReadDigitalInputAlarmStates, new object[] { replyStatus, escalationState });
         }
         void Internal_ReadDigitalControlOptions(byte[] packet)
         {
@@ -244,7 +247,7 @@ namespace PelnoNor
             byte logicalDevice = 0;
             if (mUserData is byte) logicalDevice = Convert.ToByte(mUserData);
 
-            RaiseEvent(cv, new object[] { replyStatus, logicalDevice, controlFlags });
+            RaiseEvent(PacketApplicationReadDigitalControlOptions, new object[] { replyStatus, logicalDevice, controlFlags });
         }
         void Internal_WriteDigitalControlOptions(byte[] packet)
         {
@@ -259,7 +262,7 @@ namespace PelnoNor
             byte logicalDevice = 0;
             if (mUserData is byte) logicalDevice = Convert.ToByte(mUserData);
 
-            RaiseEvent(cw, new object[] { replyStatus, logicalDevice });
+            RaiseEvent(PacketApplicationWriteDigitalControlOptions, new object[] { replyStatus, logicalDevice });
         }
         void Internal_ReadAnalogAlarmConfig(byte[] packet)
         {
@@ -309,7 +312,7 @@ namespace PelnoNor
             byte logicalDevice = 0;
             if (mUserData is byte) logicalDevice = Convert.ToByte(mUserData);
 
-            RaiseEvent(cx, new object[] { replyStatus, logicalDevice, alarm, periodicAlarm });
+            RaiseEvent(PacketApplicationReadAnalogueInputAlarms, new object[] { replyStatus, logicalDevice, alarm, periodicAlarm });
             
         }
         void Internal_WriteAnalogAlarmConfig(byte[] packet)
@@ -325,7 +328,7 @@ namespace PelnoNor
             byte logicalDevice = 0;
             if (mUserData is byte) logicalDevice = Convert.ToByte(mUserData);
 
-            RaiseEvent(cy, new object[] { replyStatus, logicalDevice });
+            RaiseEvent(PacketApplicationWriteAnalogueInputAlarms, new object[] { replyStatus, logicalDevice });
         }
         void Internal_ReadAnalogAlarmStates(byte[] packet)
         {
@@ -361,7 +364,7 @@ namespace PelnoNor
                 }
             }
 
-            RaiseEvent(cz, new object[] { replyStatus, measurement, highState, lowState });
+            RaiseEvent(PacketApplicationReadAnalogueInputAlarmStates, new object[] { replyStatus, measurement, highState, lowState });
         }
         void Internal_ReadAnalogControlOptions(byte[] packet)
         {
@@ -378,7 +381,7 @@ namespace PelnoNor
             byte logicalDevice = 0;
             if (mUserData is byte) logicalDevice = Convert.ToByte(mUserData);
 
-            RaiseEvent(da, new object[] { replyStatus, logicalDevice, controlFlags });
+            RaiseEvent(PacketApplicationReadAnalogueControlOptions, new object[] { replyStatus, logicalDevice, controlFlags });
         }
         void Internal_WriteAnalogControlOptions(byte[] packet)
         {
@@ -393,7 +396,7 @@ namespace PelnoNor
             byte logicalDevice = 0;
             if (mUserData is byte) logicalDevice = Convert.ToByte(mUserData);
 
-            RaiseEvent(db, new object[] { replyStatus, logicalDevice });
+            RaiseEvent(PacketApplicationWriteAnalogueControlOptions, new object[] { replyStatus, logicalDevice });
         }
         void Internal_ReadPulseCountAlarmConfig(byte[] packet)
         {
@@ -442,7 +445,7 @@ namespace PelnoNor
             byte logicalDevice = 0;
             if (mUserData is byte) logicalDevice = Convert.ToByte(mUserData);
 
-            RaiseEvent(dc, new object[] { replyStatus, logicalDevice, alarm, periodicAlarm, debounceTimeMsIndex});
+            RaiseEvent(PacketApplicationReadPulseCountAlarms, new object[] { replyStatus, logicalDevice, alarm, periodicAlarm, debounceTimeMsIndex});
 
         }
         void Internal_WritePulseCountAlarmConfig(byte[] packet)
@@ -458,7 +461,7 @@ namespace PelnoNor
             byte logicalDevice = 0;
             if (mUserData is byte) logicalDevice = Convert.ToByte(mUserData);
 
-            RaiseEvent(dd, new object[] { replyStatus, logicalDevice });
+            RaiseEvent(PacketApplicationWritePulseCountAlarms, new object[] { replyStatus, logicalDevice });
         }
 
         void Internal_ReadPulseCountAlarmStates(byte[] packet)
@@ -495,7 +498,7 @@ namespace PelnoNor
                 }
             }
 
-            RaiseEvent(de, new object[] { replyStatus, levelBitmap, count, highState, lowState });
+            RaiseEvent(PacketApplicationReadPulseCountAlarmStates, new object[] { replyStatus, levelBitmap, count, highState, lowState });
         }
         void Internal_ReadControlProgramName(byte[] packet)
         {
@@ -520,7 +523,7 @@ namespace PelnoNor
                 name = PacketExtractString(ref packet, ref position, MAX_POINTNAME);
             }
 
-            RaiseEvent(df, new object[] { replyStatus, controlledUserId, name});
+            RaiseEvent(PacketApplicationReadControlProgramName, new object[] { replyStatus, controlledUserId, name});
         }
         void Internal_WriteControlProgramName(byte[] packet)
         {
@@ -533,7 +536,7 @@ namespace PelnoNor
             int position = 24;
             byte replyStatus = packet[position++];
 
-            RaiseEvent(dg, new object[] { replyStatus});
+            RaiseEvent(PacketApplicationWriteControlProgramName, new object[] { replyStatus});
         }
         
         void Internal_ReadControlProgramConfig(byte[] packet)
@@ -586,7 +589,7 @@ namespace PelnoNor
             byte logicalDevice = 0;
             if (mUserData is byte) logicalDevice = Convert.ToByte(mUserData);
 
-            RaiseEvent(dh, new object[] { replyStatus, logicalDevice, controlProgram });
+            RaiseEvent(PacketApplicationReadControlProgramConfig, new object[] { replyStatus, logicalDevice, controlProgram });
         }
         void Internal_WriteControlProgramConfig(byte[] packet)
         {
@@ -601,7 +604,7 @@ namespace PelnoNor
             byte logicalDevice = 0;
             if (mUserData is byte) logicalDevice = Convert.ToByte(mUserData);
 
-            RaiseEvent(dj, new object[] { replyStatus, logicalDevice });
+            RaiseEvent(PacketApplicationWriteControlProgramConfig, new object[] { replyStatus, logicalDevice });
         }
         void Internal_ReadControlProgramStates(byte[] packet)
         {
@@ -630,7 +633,7 @@ namespace PelnoNor
                 }
             }
 
-            RaiseEvent(di, new object[] { replyStatus, state, level2Bitmap });
+            RaiseEvent(PacketApplicationReadControlProgramStates, new object[] { replyStatus, state, level2Bitmap });
         }
         void Internal_ReadP2PModeConfiguration(byte[] packet)
         {
@@ -661,7 +664,7 @@ namespace PelnoNor
             byte timeValid = packet[position++];
 
 
-            RaiseEvent(dk, new object[] { replyStatus, mode, publishInterval, publishIntervalValid, timeInterval, timeValid });
+            RaiseEvent(PacketApplicationReadP2PModeConfigurationReply, new object[] { replyStatus, mode, publishInterval, publishIntervalValid, timeInterval, timeValid });
         }
         void Internal_WriteP2PModeConfiguration(byte[] packet)
         {

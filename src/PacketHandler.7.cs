@@ -382,7 +382,7 @@ namespace PelnoNor
         mPacketQueue.Clear();
         // Only the USB-died path raises the lost-connection event here.
         if (USBDied)
-          RaiseEvent(ConnectionLost, null);
+          RaiseEvent(dn, null);
       }
     }
 
@@ -393,7 +393,7 @@ namespace PelnoNor
       return mComPort.IsOpen;
     }
     // Event plumbing
-    protected void RaiseEvent(Delegate eventDelegate, object[] args)
+    protected void RaiseEvent(Delegate eventDelegate, params object[] args)
     {
       // Events are posted through the AsyncOperation made in the constructor, so subscribers run
       // on the thread that built this object, not the serial receive thread.
@@ -428,7 +428,7 @@ namespace PelnoNor
               ProcessQueue();
               break;
             case PortState.WAIT_REPLY:
-              RaiseEvent(PektoolError, new object[] { String.Format("Network Packet Timeout: 0x{0:X4}", mCurPacketId) });
+              RaiseEvent(dm, new object[] { String.Format("Network Packet Timeout: 0x{0:X4}", mCurPacketId) });
               mPortState = PortState.IDLE;
               ProcessQueue();
               break;
@@ -453,7 +453,7 @@ namespace PelnoNor
           return false;
       }
       mfIssuedDisconnectEvent = true;
-      RaiseEvent(ConnectionLost, null);
+      RaiseEvent(dn, null);
       return true;
     }
 

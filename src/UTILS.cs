@@ -4,7 +4,6 @@ using System.Reflection;
 
 namespace PelnoNor
 {
-    public delegate void FindSerialPortCompleteDelegate(string thePort);
 
     public class EnumUtils
     {
