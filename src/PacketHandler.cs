@@ -632,9 +632,9 @@ namespace PelnoNor
 		// Bit 2:	Activate Power LED when set
 		public void SendHeartbeat(byte Flags)
 		{
-			// The payload is a 16-bit flag word, and this always sends 0.
+			// The payload is a 16-bit flag word carrying the caller's flags.
 			BuildPacketStart(SYS_CMD_HEARTBEAT);
-			BuildPacketAddUInt16(0);
+			BuildPacketAddUInt16(Flags);
 			BuildPacketSend();
 		}
 

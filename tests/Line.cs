@@ -1,0 +1,65 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+using System.Windows.Forms;
+using PelnoNor.Stubs;
+
+namespace PelnoNor.Tests
+{
+    /// <summary>
+    /// A PacketHandler joined to the RTU stand-in through the USB adapter stand-in, as the host
+    /// program joins it to a unit. Made inside the test method: the handler's timer ticks only on
+    /// the thread that made it, while Until pumps its messages.
+    /// </summary>
+    public sealed class Line : IDisposable
+    {
+        public readonly UsbSerialAdapter Adapter;
+        public readonly Rtu Unit;
+        public readonly PacketHandler Handler;
+        private readonly ReceivePump _pump;
+
+        public Line()
+        {
+            Adapter = UsbSerialAdapter.AtFreeTtyUsb();
+            Unit = new Rtu(Adapter);
+            Handler = NewHandler();
+            _pump = new ReceivePump(Handler);
+            if (!Handler.OpenSerialPort(Adapter.LinkPath))
+                throw new InvalidOperationException("could not open " + Adapter.LinkPath);
+        }
+
+        /// <summary>
+        /// A handler made with no synchronization context, so that its events run on the thread
+        /// pool as in a program without one, and the test runner does not wait on its operation.
+        /// </summary>
+        public static PacketHandler NewHandler()
+        {
+            SynchronizationContext saved = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
+            try { return new PacketHandler(); }
+            finally { SynchronizationContext.SetSynchronizationContext(saved); }
+        }
+
+        /// <summary>Runs the message loop until the condition holds; false after the time is up.</summary>
+        public static bool Until(Func<bool> condition, int milliseconds = 5000)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > milliseconds)
+                    return false;
+                Application.DoEvents();
+                Thread.Sleep(5);
+            }
+            return true;
+        }
+
+        public void Dispose()
+        {
+            Handler.CloseSerialPort();
+            _pump.Dispose();
+            Unit.Dispose();
+            Adapter.Dispose();
+        }
+    }
+}
