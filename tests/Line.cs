@@ -34,21 +34,30 @@ namespace PelnoNor.Tests
         /// </summary>
         public static PacketHandler NewHandler()
         {
+            return WithoutContext(() => new PacketHandler());
+        }
+
+        public static T WithoutContext<T>(Func<T> make)
+        {
             SynchronizationContext saved = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(null);
-            try { return new PacketHandler(); }
+            try { return make(); }
             finally { SynchronizationContext.SetSynchronizationContext(saved); }
         }
 
-        /// <summary>Runs the message loop until the condition holds; false after the time is up.</summary>
-        public static bool Until(Func<bool> condition, int milliseconds = 5000)
+        /// <summary>
+        /// Waits, running the message loop unless told not to, until the condition holds; false
+        /// after the time is up.
+        /// </summary>
+        public static bool Until(Func<bool> condition, int milliseconds = 5000, bool messageLoop = true)
         {
             Stopwatch watch = Stopwatch.StartNew();
             while (!condition())
             {
                 if (watch.ElapsedMilliseconds > milliseconds)
                     return false;
-                Application.DoEvents();
+                if (messageLoop)
+                    Application.DoEvents();
                 Thread.Sleep(5);
             }
             return true;
