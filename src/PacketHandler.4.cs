@@ -74,12 +74,12 @@ namespace PelnoNor
             int index = 24;
 
             Byte slot = packet[index++];
-            // The result byte is read only to move past it; the event carries just the card type,
-            // so listeners are not told whether the write worked.
+            // The event carries the result byte as its error flags, so listeners are told whether
+            // the write worked.
             Byte result = packet[index++];
             Byte cardtype = packet[index++];
 
-            RaiseEvent(PacketWriteIOConfigReply, new object[] { cardtype });
+            RaiseEvent(PacketWriteIOConfigReply, new object[] { result });
         }
 
         private void Internal_ReadDIValues(Byte[] packet)

@@ -113,8 +113,16 @@ namespace PelnoNor.Stubs
 
             List<byte> reply = new List<byte>();
             bool answer;
-            lock (this)
-                answer = Answer(request.Command, new Reader(request.Payload), reply);
+            try
+            {
+                lock (this)
+                    answer = Answer(request.Command, new Reader(request.Payload), reply);
+            }
+            catch (Exception e) when (e is IndexOutOfRangeException || e is ArgumentException)
+            {
+                Console.WriteLine("RTU: request 0x{0:X4} too short, not answered", request.Command);
+                return;
+            }
             if (answer && !Silent)
                 _adapter.Write(Frame(frame, reply));
         }
@@ -212,12 +220,12 @@ namespace PelnoNor.Stubs
                     reply.AddRange(Encoding.ASCII.GetBytes(Diagnostics));
                     return true;
                 default:
-                    return AnswerMore(command, req, reply);
+                    return AnswerIO(command, req, reply);
             }
         }
 
-        /// <summary>The commands that later parts of the stand-in add; none yet.</summary>
-        private bool AnswerMore(int command, Reader req, List<byte> reply)
+        /// <summary>The application commands, which come later; none yet.</summary>
+        private bool AnswerApplication(int command, Reader req, List<byte> reply)
         {
             Console.WriteLine("RTU: command 0x{0:X4} not known", command);
             return false;

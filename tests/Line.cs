@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Diagnostics;
 using System.Threading;
 using System.Windows.Forms;
@@ -69,6 +71,34 @@ namespace PelnoNor.Tests
             _pump.Dispose();
             Unit.Dispose();
             Adapter.Dispose();
+        }
+    }
+
+    /// <summary>The events a test subscribed to, by name, taken in the order they came.</summary>
+    public sealed class Events
+    {
+        private readonly List<KeyValuePair<string, object[]>> _seen = new List<KeyValuePair<string, object[]>>();
+        private readonly Dictionary<string, int> _taken = new Dictionary<string, int>();
+
+        public void Add(string name, params object[] args)
+        {
+            lock (_seen) _seen.Add(new KeyValuePair<string, object[]>(name, args));
+        }
+
+        /// <summary>The next event of that name not yet taken, waiting for it with the message loop.</summary>
+        public object[] Next(string name)
+        {
+            int taken = _taken.ContainsKey(name) ? _taken[name] : 0;
+            List<object[]> found = null;
+            Func<bool> arrived = () =>
+            {
+                lock (_seen) found = _seen.Where(e => e.Key == name).Select(e => e.Value).ToList();
+                return found.Count > taken;
+            };
+            if (!Line.Until(arrived))
+                throw new TimeoutException("no event " + name);
+            _taken[name] = taken + 1;
+            return found[taken];
         }
     }
 }
