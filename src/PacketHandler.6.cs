@@ -190,10 +190,8 @@ namespace PelnoNor
             // packet[24]    = Reply status
             int position = 24;
             byte replyStatus = packet[position++];
-            byte logicalDevice = 0;
-            if (mUserData is byte) logicalDevice = Convert.ToByte(mUserData);
 
-            RaiseEvent(PacketApplicationWriteDigitalInputAlarms, new object[] { replyStatus, logicalDevice });
+            RaiseEvent(PacketApplicationWriteDigitalInputAlarms, new object[] { replyStatus });
         }
         void Internal_ReadDigitalAlarmStates(byte[] packet)
         {

@@ -224,13 +224,6 @@ namespace PelnoNor.Stubs
             }
         }
 
-        /// <summary>The application commands, which come later; none yet.</summary>
-        private bool AnswerApplication(int command, Reader req, List<byte> reply)
-        {
-            Console.WriteLine("RTU: command 0x{0:X4} not known", command);
-            return false;
-        }
-
         // Big-endian writers for reply payloads.
         private static void PutU16(List<byte> reply, ushort value)
         {
@@ -277,6 +270,8 @@ namespace PelnoNor.Stubs
                 _pos += count;
                 return bytes;
             }
+
+            public byte[] Rest() { return Bytes(_data.Length - _pos); }
 
             public string Text(int width)
             {
