@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using PelnoNor.Stubs;
 using Xunit;
+using static PelnoNor.Tests.Escalations;
 using Gate = PelnoNor.Level1Gate.GATEVALUE;
 
 namespace PelnoNor.Tests
@@ -9,16 +10,6 @@ namespace PelnoNor.Tests
     public class ApplicationTests
     {
         private static readonly byte OK = 0;
-
-        private static Escalation Step(ushort delay, byte user, byte action, byte output)
-        {
-            Escalation e = new Escalation();
-            e.timeDelayS = delay;
-            e.userId = user;
-            e.RTUAction = action;
-            e.RTUDigitalOutputId = output;
-            return e;
-        }
 
         private static object[] Fields(Escalation e)
         {

@@ -12,7 +12,7 @@ namespace PelnoNor.Tests
     /// </summary>
     public class FindSerialPortTests : IDisposable
     {
-        private readonly FindSerialPort _finder = Line.WithoutContext(() => new FindSerialPort());
+        private readonly FindSerialPort _finder = Line.InOrder(() => new FindSerialPort());
         private string _found;
 
         public FindSerialPortTests()

@@ -3,6 +3,7 @@ using System.IO;
 using PelnoNor;
 using PelnoNor.INI;
 using Xunit;
+using static PelnoNor.Tests.Escalations;
 
 namespace PelnoNor.Tests
 {
@@ -20,16 +21,6 @@ namespace PelnoNor.Tests
         public void Dispose()
         {
             Directory.Delete(_dir, true);
-        }
-
-        private static Escalation Step(ushort delay, byte user, byte action, byte output)
-        {
-            Escalation e = new Escalation();
-            e.timeDelayS = delay;
-            e.userId = user;
-            e.RTUAction = action;
-            e.RTUDigitalOutputId = output;
-            return e;
         }
 
         private static void AssertSameSteps(Escalation[] expected, Escalation[] actual)

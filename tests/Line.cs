@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Diagnostics;
@@ -31,20 +32,38 @@ namespace PelnoNor.Tests
         }
 
         /// <summary>
-        /// A handler made with no synchronization context, so that its events run on the thread
-        /// pool as in a program without one, and the test runner does not wait on its operation.
+        /// A handler whose events run one at a time, in order, as on a program's UI thread; made
+        /// outside the test runner's context, which would otherwise wait on its operation.
         /// </summary>
         public static PacketHandler NewHandler()
         {
-            return WithoutContext(() => new PacketHandler());
+            return InOrder(() => new PacketHandler());
         }
 
-        public static T WithoutContext<T>(Func<T> make)
+        public static T InOrder<T>(Func<T> make)
         {
             SynchronizationContext saved = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(null);
+            SynchronizationContext.SetSynchronizationContext(new OrderedContext());
             try { return make(); }
             finally { SynchronizationContext.SetSynchronizationContext(saved); }
+        }
+
+        /// <summary>Runs what is posted to it on one thread of its own, in the order posted.</summary>
+        private sealed class OrderedContext : SynchronizationContext
+        {
+            private readonly BlockingCollection<Action> _posted = new BlockingCollection<Action>();
+
+            public OrderedContext()
+            {
+                Thread thread = new Thread(() => { foreach (Action run in _posted.GetConsumingEnumerable()) run(); });
+                thread.IsBackground = true;
+                thread.Start();
+            }
+
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                _posted.Add(() => callback(state));
+            }
         }
 
         /// <summary>
@@ -99,6 +118,20 @@ namespace PelnoNor.Tests
                 throw new TimeoutException("no event " + name);
             _taken[name] = taken + 1;
             return found[taken];
+        }
+    }
+
+    public static class Escalations
+    {
+        /// <summary>An escalation step set through its range-checking setters.</summary>
+        public static Escalation Step(ushort delay, byte user, byte action, byte output)
+        {
+            Escalation e = new Escalation();
+            e.timeDelayS = delay;
+            e.userId = user;
+            e.RTUAction = action;
+            e.RTUDigitalOutputId = output;
+            return e;
         }
     }
 }
