@@ -1,6 +1,6 @@
 // Runs the RTU stand-in (Rtu.cs) as its own process, on a USB serial adapter stand-in linked at
-// the path given first. With a program after the path, it runs that program against the unit and
-// ends with it; without one, it serves until its standard input closes.
+// the path given first, and runs the program given after the path against the unit, ending with
+// it.
 using System;
 using System.Diagnostics;
 using System.Linq;
@@ -11,9 +11,9 @@ namespace PelnoNor.Stubs
     {
         public static int Main(string[] args)
         {
-            if (args.Length < 1)
+            if (args.Length < 2)
             {
-                Console.Error.WriteLine("usage: PelnoNor.Stubs.exe PORT-LINK [PROGRAM [ARGS...]]");
+                Console.Error.WriteLine("usage: PelnoNor.Stubs.exe PORT-LINK PROGRAM [ARGS...]");
                 return 2;
             }
             using (UsbSerialAdapter adapter = new UsbSerialAdapter(args[0]))
@@ -23,11 +23,6 @@ namespace PelnoNor.Stubs
                 rtu.Clock = DateTime.Now;
                 rtu.RunHoursTenths = 12345;
                 Console.WriteLine("RTU stand-in ready on {0}", adapter.LinkPath);
-                if (args.Length == 1)
-                {
-                    Console.In.ReadToEnd();
-                    return 0;
-                }
                 ProcessStartInfo start = new ProcessStartInfo(args[1],
                     string.Join(" ", args.Skip(2).Select(a => "\"" + a + "\"")));
                 start.UseShellExecute = false;

@@ -43,8 +43,6 @@ namespace PelnoNor.Stubs
         /// <summary>Where the slave is linked; the library opens it under this name.</summary>
         public string LinkPath { get; private set; }
 
-        public bool Plugged { get; private set; }
-
         /// <summary>Links a new adapter at the first free /dev/ttyUSB number from 40 on.</summary>
         public static UsbSerialAdapter AtFreeTtyUsb()
         {
@@ -75,7 +73,6 @@ namespace PelnoNor.Stubs
                 File.Delete(LinkPath);
             if (symlink(slaveName, LinkPath) != 0)
                 throw new IOException("cannot link " + LinkPath + ": errno " + Marshal.GetLastWin32Error());
-            Plugged = true;
         }
 
         private static bool IsLink(string path)
@@ -101,9 +98,8 @@ namespace PelnoNor.Stubs
         /// <summary>Pulls the adapter out: its port name is gone from the system.</summary>
         public void Unplug()
         {
-            if (Plugged && IsLink(LinkPath))
+            if (IsLink(LinkPath))
                 File.Delete(LinkPath);
-            Plugged = false;
         }
 
         public void Dispose()
