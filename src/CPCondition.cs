@@ -59,8 +59,8 @@ namespace PelnoNor
                 return (CONDITIONTYPE)(_data[0] >> 4);
             }
             // Setting the type clears the low nibble, so set Condition before PointNumber or
-            // AtTime.
-            set { _data[0] = (byte)(((byte)value) << 4); }
+            // AtTime; Unused stores 0xFF.
+            set { _data[0] = (value == CONDITIONTYPE.Unused) ? (byte)0xFF : (byte)(((byte)value) << 4); }
         }
 
         public byte PointNumber

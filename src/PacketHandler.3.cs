@@ -397,10 +397,10 @@ namespace PelnoNor
 
         private DateTime PacketExtractDateTime(ref byte[] packet, ref int pktPos)
         {
-            // The four bytes form a big-endian count of seconds since 1 Jan 1970. The byte
-            // operands promote to int, so a top byte of 0x80 or more overflows before the result
-            // widens to long and gives a negative count. The result has DateTimeKind.Unspecified.
-            long secondsSince1Jan1970 = (packet[pktPos++] * 0x1000000) +
+            // The four bytes form a big-endian unsigned count of seconds since 1 Jan 1970, worked
+            // out as long so that times from 2038 on stay positive. The result has
+            // DateTimeKind.Unspecified.
+            long secondsSince1Jan1970 = (packet[pktPos++] * 0x1000000L) +
                                         (packet[pktPos++] * 0x10000) +
                                         (packet[pktPos++] * 0x100) +
                                         (packet[pktPos++]);

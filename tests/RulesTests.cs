@@ -24,6 +24,11 @@ namespace PelnoNor.Tests
             c.AtTime = CPCondition.CONDITIONTIME.QuarterTo;
             Assert.Equal(0x74, c.RawArray[0]);
             Assert.Equal(CPCondition.CONDITIONTIME.QuarterTo, c.AtTime);
+
+            // Setting it back to Unused stores the unused marker, not a shifted type.
+            c.Condition = CPCondition.CONDITIONTYPE.Unused;
+            Assert.Equal(CPCondition.CONDITIONTYPE.Unused, c.Condition);
+            Assert.Equal(0xFF, c.RawArray[0]);
         }
 
         [Fact]
