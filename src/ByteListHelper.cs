@@ -41,15 +41,15 @@ public class ByteListHelper
             }
             else 
             {
-                // When length is not smaller than the source count, the whole source is returned
-                // unsliced, and startIndex is ignored.
+                // When length is not smaller than the source count, everything from startIndex to
+                // the end is returned.
                 if (bytelist.Count == 0 || startIndex >= bytelist.Count)
                 {
                     
                 }
                 else
                 {
-                    x.AddRange(bytelist);
+                    x.AddRange(bytelist.GetRange(startIndex, bytelist.Count - startIndex));
                 }
             }
             

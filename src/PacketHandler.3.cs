@@ -359,8 +359,7 @@ namespace PelnoNor
                 {
                     extractedString += "0";
                     charRead = bcdString[0];
-                    if (Char.IsNumber(charRead))
-                        extractedString += charRead;
+                    extractedString += GetStringFromBCD(charRead);
                 }
                 else
                 {

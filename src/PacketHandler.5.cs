@@ -809,11 +809,11 @@ namespace PelnoNor
         {
             //58 06 0A FF 10 00 FE FD 07 C6 00 04 00 E9 35 
 
-            int bptr = 24;
+            int bptr = 25;
             int extracted;
 
-            // The mask is big-endian, with the high byte first. Example: bytes 04 00 give 0x0400
-            // (1024).
+            // The status byte comes first, then the mask, big-endian, with the high byte first.
+            // Example: bytes 00 04 00 give 0x0400 (1024).
             extracted = packet[bptr] * 256 + packet[bptr + 1];
 
             UInt16 mask = (UInt16)(extracted);

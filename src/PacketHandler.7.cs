@@ -378,7 +378,8 @@ namespace PelnoNor
         mComPort.DataReceived -= new SerialDataReceivedEventHandler(mComPort_DataReceived);
         mPortState = PortState.CLOSED;
         mPortName = String.Empty;
-        mRcvBuffer.Clear();
+        lock (mRcvBufferLock)
+          mRcvBuffer.Clear();
         mPacketQueue.Clear();
         // Only the USB-died path raises the lost-connection event here.
         if (USBDied)
@@ -469,8 +470,7 @@ namespace PelnoNor
       mComPort.Read(packetBytes, 0, packetBytes.Length);
       lock(mRcvBufferLock)
         mRcvBuffer.AddRange(packetBytes);
-      // Only one frame is handled per call, so a burst with several frames is worked through on
-      // later receive events.
+      // Every whole frame in the buffer is handled, one after another.
       ProcessIncomingData();
     }
 
@@ -550,6 +550,8 @@ namespace PelnoNor
           ProcessQueue();
         }
       }
+      // A burst may hold another whole frame behind this one.
+      ProcessIncomingData();
     }
   }
 }

@@ -313,8 +313,8 @@ namespace PelnoNor
 				mCurPacketId = (ushort)(	((itm.PacketData[POS_CMD]&0xFF) << 8) |
 					(itm.PacketData[POS_SUBCMD]&0xFF));
 
-				// Heartbeats or error flags mess up the output to the console
-				if( (itm.PacketData[POS_CMD]) != 0 &&
+				// Heartbeats mess up the output to the console, so only they are not logged
+				if( (itm.PacketData[POS_CMD]) != 0 ||
 					(itm.PacketData[POS_SUBCMD]) != 1)
 					Console.WriteLine("Sending Packet: 0x{0:X4}, 0x{1:X4}, 0x{2:X4}, 0x{3:X4}, ", itm.PacketData[POS_ERROR_FLAGS], itm.PacketData[POS_SEQNO], itm.PacketData[POS_CMD], itm.PacketData[POS_SUBCMD]);
 

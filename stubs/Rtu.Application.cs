@@ -172,6 +172,7 @@ namespace PelnoNor.Stubs
                     LegacyAddress = req.U8();
                     return true;
                 case 0x900:
+                    reply.Add(0);
                     PutU16(reply, ProtocolMask);
                     return true;
                 case 0x901:

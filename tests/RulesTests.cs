@@ -118,8 +118,8 @@ namespace PelnoNor.Tests
             Assert.Equal(new byte[] { 7, 8, 9 }, ByteListHelper.SubByteList(ten, 7));
             Assert.Empty(ByteListHelper.SubByteList(ten, 10));
             Assert.Empty(ByteListHelper.SubByteList(new List<byte>(), 0, 1));
-            // A length not smaller than the list gives the whole list, whatever the start.
-            Assert.Equal(ten, ByteListHelper.SubByteList(ten, 4, 10));
+            // A length not smaller than the list gives everything from the start on.
+            Assert.Equal(new byte[] { 4, 5, 6, 7, 8, 9 }, ByteListHelper.SubByteList(ten, 4, 10));
             Assert.Equal(10, ten.Count);
         }
     }
