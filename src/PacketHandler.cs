@@ -318,10 +318,11 @@ namespace PelnoNor
 					(itm.PacketData[POS_SUBCMD]) != 1)
 					Console.WriteLine("Sending Packet: 0x{0:X4}, 0x{1:X4}, 0x{2:X4}, 0x{3:X4}, ", itm.PacketData[POS_ERROR_FLAGS], itm.PacketData[POS_SEQNO], itm.PacketData[POS_CMD], itm.PacketData[POS_SUBCMD]);
 
-				mComPort.Write(itm.PacketData, 0, itm.PacketData.GetLength(0));
-
+				// Set before the write, as the reply can be handled before the write returns.
 				mTimeout = itm.Timeout;
 				mUserData = itm.UserData;
+
+				mComPort.Write(itm.PacketData, 0, itm.PacketData.GetLength(0));
 		
 				// A zero timeout means no reply is awaited. The port goes into DELAY for the
 				// default 10 instead, so the next packet still waits before being sent.
