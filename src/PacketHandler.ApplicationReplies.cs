@@ -6,9 +6,9 @@ namespace PelnoNor
     public partial class PacketHandler
     {
         #region Events
-        private PacketApplicationWriteP2PModeConfigurationDelegate dl;
-        private PacketReplyFailureDelegate dm;
-        private USBDisconnectedDelegate dn;
+        private PacketApplicationWriteP2PModeConfigurationDelegate mPacketApplicationWriteP2PModeConfigurationReply;
+        private PacketReplyFailureDelegate mPacketReplyFailure;
+        private USBDisconnectedDelegate mUSBDisconnected;
 
         /// <summary>
         /// The add and remove accessors are synchronized on the instance, so subscribing from
@@ -17,9 +17,9 @@ namespace PelnoNor
         public event PacketApplicationWriteP2PModeConfigurationDelegate PacketApplicationWriteP2PModeConfigurationReply
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { dl += value; }
+            add { mPacketApplicationWriteP2PModeConfigurationReply += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { dl -= value; }
+            remove { mPacketApplicationWriteP2PModeConfigurationReply -= value; }
         }
         void Internal_ReadECANConfig(byte[] packet)
         {
@@ -676,21 +676,21 @@ namespace PelnoNor
             int position = 24;
             byte replyStatus = packet[position++];
 
-            RaiseEvent(dl, new object[] { replyStatus });
+            RaiseEvent(mPacketApplicationWriteP2PModeConfigurationReply, new object[] { replyStatus });
         }
         public event PacketReplyFailureDelegate PacketReplyFailure
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { dm += value; }
+            add { mPacketReplyFailure += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { dm -= value; }
+            remove { mPacketReplyFailure -= value; }
         }
         public event USBDisconnectedDelegate USBDisconnected
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { dn += value; }
+            add { mUSBDisconnected += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { dn -= value; }
+            remove { mUSBDisconnected -= value; }
         }
         #endregion
     }

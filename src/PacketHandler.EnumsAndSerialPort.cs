@@ -383,7 +383,7 @@ namespace PelnoNor
         mPacketQueue.Clear();
         // Only the USB-died path raises the lost-connection event here.
         if (USBDied)
-          RaiseEvent(dn, null);
+          RaiseEvent(mUSBDisconnected, null);
       }
     }
 
@@ -429,7 +429,7 @@ namespace PelnoNor
               ProcessQueue();
               break;
             case PortState.WAIT_REPLY:
-              RaiseEvent(dm, new object[] { String.Format("Network Packet Timeout: 0x{0:X4}", mCurPacketId) });
+              RaiseEvent(mPacketReplyFailure, new object[] { String.Format("Network Packet Timeout: 0x{0:X4}", mCurPacketId) });
               mPortState = PortState.IDLE;
               ProcessQueue();
               break;
@@ -454,7 +454,7 @@ namespace PelnoNor
           return false;
       }
       mfIssuedDisconnectEvent = true;
-      RaiseEvent(dn, null);
+      RaiseEvent(mUSBDisconnected, null);
       return true;
     }
 
