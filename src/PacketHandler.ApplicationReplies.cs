@@ -31,7 +31,7 @@ namespace PelnoNor
             // packet[24]    = Reply status				
 
             // If reply contains configuration information then extract
-            int position = 24;
+            int position = POS_MSG_START;
             // The status is read before anything else. The counts and timeout are only extracted
             // when it is 0, so a failed reply is reported with all three values at 0.
             byte replyStatus = packet[position++];
@@ -64,7 +64,7 @@ namespace PelnoNor
             // packet[3]     = Payload length(n)		
             // packet[4-23]  = User name				
             // packet[24]    = Reply status  
-            int position = 24;
+            int position = POS_MSG_START;
             byte replyStatus = packet[position++];
 
             RaiseEvent(PacketApplicationWriteECANConfigReply, new object[] { replyStatus });
@@ -78,7 +78,7 @@ namespace PelnoNor
             // packet[4-23]  = User name				
             // packet[24]    = Reply status
 
-            int position = 24;
+            int position = POS_MSG_START;
             byte replyStatus = packet[position++];
             // These arrays are always MAX_ADDRESSBOOK_ENTRIES long. On a failed reply they are
             // passed on with null strings and zero option bytes.
@@ -111,7 +111,7 @@ namespace PelnoNor
             // packet[3]     = Payload length(n)		
             // packet[4-23]  = User name				
             // packet[24]    = Reply status
-            int position = 24;
+            int position = POS_MSG_START;
             byte replyStatus = packet[position++];
 
             RaiseEvent(PacketApplicationWriteAddressBook, new object[] { replyStatus });
@@ -124,7 +124,7 @@ namespace PelnoNor
             // packet[3]     = Payload length(n)		
             // packet[4-23]  = User name				
             // packet[24]    = Reply status
-            int position = 24;
+            int position = POS_MSG_START;
             byte replyStatus = packet[position++];
 
             RaiseEvent(PacketApplicationTestAddressBook, new object[] { replyStatus });
@@ -138,14 +138,14 @@ namespace PelnoNor
             // packet[4-23]  = User name				
             // packet[24]    = Reply status
 
-            int position = 24;
+            int position = POS_MSG_START;
             byte replyStatus = packet[position++];
             byte controlFlags = 0;
             // Four escalations are always allocated and filled with defaults first, so subscribers
             // get a full array even when the status is non-zero and nothing is decoded.
-            Escalation[] escInfo = new Escalation[4];
+            Escalation[] escInfo = new Escalation[MAX_ESCALATIONS];
             int escIndex = 0;
-            for (; escIndex < 4; escIndex++) escInfo[escIndex] = new Escalation();
+            for (; escIndex < MAX_ESCALATIONS; escIndex++) escInfo[escIndex] = new Escalation();
             byte snapUserId = 0;
             byte snapDestIndex = 0;
 
@@ -155,7 +155,7 @@ namespace PelnoNor
                 controlFlags = packet[position++];
 
                 // Escalations
-                for (escIndex = 0; escIndex < 4; escIndex++)
+                for (escIndex = 0; escIndex < MAX_ESCALATIONS; escIndex++)
                 {
                     escInfo[escIndex].timeDelayS = PacketExtractUInt16(ref packet, ref position);
                     escInfo[escIndex].userId = packet[position++];
@@ -188,7 +188,7 @@ namespace PelnoNor
             // packet[3]     = Payload length(n)		
             // packet[4-23]  = User name				
             // packet[24]    = Reply status
-            int position = 24;
+            int position = POS_MSG_START;
             byte replyStatus = packet[position++];
 
             RaiseEvent(PacketApplicationWriteDigitalInputAlarms, new object[] { replyStatus });
@@ -202,7 +202,7 @@ namespace PelnoNor
             // packet[4-23]  = User name				
             // packet[24]    = Reply status
 
-            int position = 24;
+            int position = POS_MSG_START;
             byte replyStatus = packet[position++];
             // Each state record is 3 bytes: one state byte then a 2-byte time. The count comes
             // from the bytes left after the status byte, so a reply whose payload is 25 + 3·k
@@ -237,7 +237,7 @@ namespace PelnoNor
             // packet[4-23]  = User name				
             // packet[24]    = Reply status
 
-            int position = 24;
+            int position = POS_MSG_START;
             byte replyStatus = packet[position++];
             byte controlFlags = 0;
             // The control flags byte is only present, and only read, when the status is 0.
@@ -255,7 +255,7 @@ namespace PelnoNor
             // packet[3]     = Payload length(n)		
             // packet[4-23]  = User name				
             // packet[24]    = Reply status
-            int position = 24;
+            int position = POS_MSG_START;
             byte replyStatus = packet[position++];
             byte logicalDevice = 0;
             if (mUserData is byte) logicalDevice = Convert.ToByte(mUserData);
@@ -271,25 +271,25 @@ namespace PelnoNor
             // packet[4-23]  = User name				
             // packet[24]    = Reply status
 
-            int position = 24;
+            int position = POS_MSG_START;
             byte replyStatus = packet[position++];
             // Two alarms are decoded in a fixed order: flags, trigger type, two signed 16-bit
             // triggers, four 5-byte escalations, then the ack action and ack point. That makes 28
             // bytes per alarm.
-            AnalogAlarm[] alarm = new AnalogAlarm[2];
+            AnalogAlarm[] alarm = new AnalogAlarm[MAX_ANALOGALARMS];
             int alarmIndex = 0;
-            for (; alarmIndex < 2; alarmIndex++) {alarm[alarmIndex] = new AnalogAlarm();}
+            for (; alarmIndex < MAX_ANALOGALARMS; alarmIndex++) {alarm[alarmIndex] = new AnalogAlarm();}
             PeriodicAlarm periodicAlarm = new PeriodicAlarm();
             if (replyStatus == 0)
             {
                 // Alarm info
-                for (alarmIndex = 0; alarmIndex < 2; alarmIndex++)
+                for (alarmIndex = 0; alarmIndex < MAX_ANALOGALARMS; alarmIndex++)
                 {
                     alarm[alarmIndex].controlFlags = packet[position++];
                     alarm[alarmIndex].triggerType = packet[position++];
                     alarm[alarmIndex].trigger1 = PacketExtractInt16(ref packet, ref position);
                     alarm[alarmIndex].trigger2 = PacketExtractInt16(ref packet, ref position);
-                    for (int escIndex = 0; escIndex < 4; escIndex++)
+                    for (int escIndex = 0; escIndex < MAX_ESCALATIONS; escIndex++)
                     {
                         alarm[alarmIndex].escInfo[escIndex].timeDelayS = PacketExtractUInt16(ref packet, ref position);
                         alarm[alarmIndex].escInfo[escIndex].userId = packet[position++];
@@ -321,7 +321,7 @@ namespace PelnoNor
             // packet[3]     = Payload length(n)		
             // packet[4-23]  = User name				
             // packet[24]    = Reply status
-            int position = 24;
+            int position = POS_MSG_START;
             byte replyStatus = packet[position++];
             byte logicalDevice = 0;
             if (mUserData is byte) logicalDevice = Convert.ToByte(mUserData);
@@ -337,23 +337,23 @@ namespace PelnoNor
             // packet[4-23]  = User name				
             // packet[24]    = Reply status
 
-            int position = 24;
+            int position = POS_MSG_START;
             byte replyStatus = packet[position++];
             // Four channels are decoded. All four measurements come first, then the high and low
             // states for each channel interleaved, 6 bytes per channel.
-            ushort[] measurement = new ushort[4];
-            EscalationState[] highState = new EscalationState[4];
+            ushort[] measurement = new ushort[MAX_ANALOGINPUTS];
+            EscalationState[] highState = new EscalationState[MAX_ANALOGINPUTS];
             int alarmIndex = 0;
-            for (; alarmIndex < 4; alarmIndex++) highState[alarmIndex] = new EscalationState();
-            EscalationState[] lowState = new EscalationState[4];
-            for (alarmIndex = 0; alarmIndex < 4; alarmIndex++) lowState[alarmIndex] = new EscalationState();
+            for (; alarmIndex < MAX_ANALOGINPUTS; alarmIndex++) highState[alarmIndex] = new EscalationState();
+            EscalationState[] lowState = new EscalationState[MAX_ANALOGINPUTS];
+            for (alarmIndex = 0; alarmIndex < MAX_ANALOGINPUTS; alarmIndex++) lowState[alarmIndex] = new EscalationState();
             if (replyStatus == 0)
             {
                 // Measurement
-                for (alarmIndex = 0; alarmIndex < 4; alarmIndex++) measurement[alarmIndex] = PacketExtractUInt16(ref packet, ref position);
+                for (alarmIndex = 0; alarmIndex < MAX_ANALOGINPUTS; alarmIndex++) measurement[alarmIndex] = PacketExtractUInt16(ref packet, ref position);
                
                 // Alarm states and t/o
-                for (alarmIndex = 0; alarmIndex < 4; alarmIndex++)
+                for (alarmIndex = 0; alarmIndex < MAX_ANALOGINPUTS; alarmIndex++)
                 {
                     highState[alarmIndex].escalationState = packet[position++];
                     highState[alarmIndex].escalationTimeS = PacketExtractUInt16(ref packet, ref position);
@@ -372,7 +372,7 @@ namespace PelnoNor
             // packet[3]     = Payload length(n)		
             // packet[4-23]  = User name				
             // packet[24]    = Reply status
-            int position = 24;
+            int position = POS_MSG_START;
             byte replyStatus = packet[position++];
             byte controlFlags = 0;
             if (replyStatus == 0) controlFlags = packet[position++];
@@ -389,7 +389,7 @@ namespace PelnoNor
             // packet[3]     = Payload length(n)		
             // packet[4-23]  = User name				
             // packet[24]    = Reply status
-            int position = 24;
+            int position = POS_MSG_START;
             byte replyStatus = packet[position++];
             byte logicalDevice = 0;
             if (mUserData is byte) logicalDevice = Convert.ToByte(mUserData);
@@ -405,21 +405,21 @@ namespace PelnoNor
             // packet[4-23]  = User name				
             // packet[24]    = Reply status
 
-            int position = 24;
+            int position = POS_MSG_START;
             byte replyStatus = packet[position++];
-            PulseCounterAlarm[] alarm = new PulseCounterAlarm[2];
+            PulseCounterAlarm[] alarm = new PulseCounterAlarm[MAX_PULSEALARMS];
             int alarmIndex = 0;
-            for (; alarmIndex < 2; alarmIndex++) alarm[alarmIndex] = new PulseCounterAlarm();
+            for (; alarmIndex < MAX_PULSEALARMS; alarmIndex++) alarm[alarmIndex] = new PulseCounterAlarm();
             PeriodicAlarm periodicAlarm = new PeriodicAlarm();
             byte debounceTimeMsIndex = 0;
             if (replyStatus == 0)
             {
                 // Alarm config
-                for (alarmIndex = 0; alarmIndex < 2; alarmIndex++)
+                for (alarmIndex = 0; alarmIndex < MAX_PULSEALARMS; alarmIndex++)
                 {
                     alarm[alarmIndex].controlFlags = packet[position++];
                     alarm[alarmIndex].triggerValue = PacketExtractUInt32(ref packet, ref position);
-                    for (int escIndex = 0; escIndex < 4; escIndex++)
+                    for (int escIndex = 0; escIndex < MAX_ESCALATIONS; escIndex++)
                     {
                         alarm[alarmIndex].escInfo[escIndex].timeDelayS = PacketExtractUInt16(ref packet, ref position);
                         alarm[alarmIndex].escInfo[escIndex].userId = packet[position++];
@@ -454,7 +454,7 @@ namespace PelnoNor
             // packet[3]     = Payload length(n)		
             // packet[4-23]  = User name				
             // packet[24]    = Reply status
-            int position = 24;
+            int position = POS_MSG_START;
             byte replyStatus = packet[position++];
             byte logicalDevice = 0;
             if (mUserData is byte) logicalDevice = Convert.ToByte(mUserData);
@@ -471,21 +471,21 @@ namespace PelnoNor
             // packet[4-23]  = User name				
             // packet[24]    = Reply status
 
-            int position = 24;
+            int position = POS_MSG_START;
             byte replyStatus = packet[position++];
             // There are eight counters of 11 bytes each: a level bitmap byte, a 4-byte count, then
             // the high and low states at 3 bytes each.
-            EscalationState[] highState = new EscalationState[8];
+            EscalationState[] highState = new EscalationState[MAX_PULSEINPUTS];
             int counterIndex = 0;
-            for (; counterIndex < 8; counterIndex++) highState[counterIndex] = new EscalationState();
-            EscalationState[] lowState = new EscalationState[8];
-            for (counterIndex = 0; counterIndex < 8; counterIndex++) lowState[counterIndex] = new EscalationState();
-            byte[] levelBitmap = new byte[8];
-            uint[] count = new uint[8];
+            for (; counterIndex < MAX_PULSEINPUTS; counterIndex++) highState[counterIndex] = new EscalationState();
+            EscalationState[] lowState = new EscalationState[MAX_PULSEINPUTS];
+            for (counterIndex = 0; counterIndex < MAX_PULSEINPUTS; counterIndex++) lowState[counterIndex] = new EscalationState();
+            byte[] levelBitmap = new byte[MAX_PULSEINPUTS];
+            uint[] count = new uint[MAX_PULSEINPUTS];
             if (replyStatus == 0)
             {
                 // Alarm states, level bitmap and t/o
-                for (counterIndex = 0; counterIndex < 8; counterIndex++)
+                for (counterIndex = 0; counterIndex < MAX_PULSEINPUTS; counterIndex++)
                 {
                     levelBitmap[counterIndex] = packet[position++];
                     count[counterIndex] = PacketExtractUInt32(ref packet, ref position);
@@ -507,7 +507,7 @@ namespace PelnoNor
             // packet[4-23]  = User name				
             // packet[24]    = Reply status
 
-            int position = 24;
+            int position = POS_MSG_START;
             byte replyStatus = packet[position++];
             // The name stays empty and the user ID stays 0 unless the reply succeeds.
             string name = String.Empty;
@@ -531,7 +531,7 @@ namespace PelnoNor
             // packet[3]     = Payload length(n)		
             // packet[4-23]  = User name				
             // packet[24]    = Reply status
-            int position = 24;
+            int position = POS_MSG_START;
             byte replyStatus = packet[position++];
 
             RaiseEvent(PacketApplicationWriteControlProgramName, new object[] { replyStatus});
@@ -546,7 +546,7 @@ namespace PelnoNor
             // packet[4-23]  = User name				
             // packet[24]    = Reply status
 
-            int position = 24;
+            int position = POS_MSG_START;
             byte replyStatus = packet[position++];
             ControlProgram controlProgram = new ControlProgram();
             if (replyStatus == 0)
@@ -576,7 +576,7 @@ namespace PelnoNor
                 controlProgram.Level2Gate = (Level1Gate.GATEVALUE)packet[position++];
 
                 // Escalations
-                for (int escIndex = 0; escIndex < 4; escIndex++)
+                for (int escIndex = 0; escIndex < MAX_ESCALATIONS; escIndex++)
                 {
                     controlProgram.EscInfo[escIndex].timeDelayS = PacketExtractUInt16(ref packet, ref position);
                     controlProgram.EscInfo[escIndex].userId = packet[position++];
@@ -597,7 +597,7 @@ namespace PelnoNor
             // packet[3]     = Payload length(n)		
             // packet[4-23]  = User name				
             // packet[24]    = Reply status
-            int position = 24;
+            int position = POS_MSG_START;
             byte replyStatus = packet[position++];
             byte logicalDevice = 0;
             if (mUserData is byte) logicalDevice = Convert.ToByte(mUserData);
@@ -613,7 +613,7 @@ namespace PelnoNor
             // packet[4-23]  = User name				
             // packet[24]    = Reply status
 
-            int position = 24;
+            int position = POS_MSG_START;
             byte replyStatus = packet[position++];
             byte[] level2Bitmap = new byte[4];
             EscalationState[] state = new EscalationState[4];
@@ -642,7 +642,7 @@ namespace PelnoNor
             // packet[4-23]  = User name				
             // packet[24]    = Reply status
 
-            int position = 24;
+            int position = POS_MSG_START;
             byte replyStatus = packet[position++];
 
             // Unlike the other readers, mode, both intervals and both validity flags are read
@@ -673,7 +673,7 @@ namespace PelnoNor
             // packet[4-23]  = User name				
             // packet[24]    = Reply status
 
-            int position = 24;
+            int position = POS_MSG_START;
             byte replyStatus = packet[position++];
 
             RaiseEvent(mPacketApplicationWriteP2PModeConfigurationReply, new object[] { replyStatus });

@@ -67,7 +67,7 @@ namespace PelnoNor
             _packetBuffer[_pktPos++] = configFlags;
 
             // Write escalation config settings
-            for (int escIndex = 0; escIndex < 4; escIndex++)
+            for (int escIndex = 0; escIndex < MAX_ESCALATIONS; escIndex++)
             {
                 // Wr 16 bit time delay (MSB/LSB)
                 BuildPacketAddUInt16(escInfo[escIndex].timeDelayS);
@@ -123,14 +123,14 @@ namespace PelnoNor
             // Exactly two alarm blocks are written, each followed by four escalation steps. Both
             // arrays need at least these lengths or an IndexOutOfRangeException is thrown part way
             // through building the packet.
-            for (int anaAlaNum = 0; anaAlaNum < 2; anaAlaNum++) {
+            for (int anaAlaNum = 0; anaAlaNum < MAX_ANALOGALARMS; anaAlaNum++) {
                 _packetBuffer[_pktPos++] = analogAlarmInfo[anaAlaNum].controlFlags;
                 _packetBuffer[_pktPos++] = analogAlarmInfo[anaAlaNum].triggerType;
                 BuildPacketAddInt16(analogAlarmInfo[anaAlaNum].trigger1);
                 BuildPacketAddInt16(analogAlarmInfo[anaAlaNum].trigger2);
 
                 // Write escalation config settings
-                for (int escNum = 0; escNum < 4; escNum++) {
+                for (int escNum = 0; escNum < MAX_ESCALATIONS; escNum++) {
                     // Wr 16 bit time delay (MSB/LSB)
                     BuildPacketAddUInt16(analogAlarmInfo[anaAlaNum].escInfo[escNum].timeDelayS);
 
@@ -191,13 +191,13 @@ namespace PelnoNor
 
             _packetBuffer[_pktPos++] = pointId;
 
-            for (int pcAlaNum = 0; pcAlaNum < 2; pcAlaNum++)
+            for (int pcAlaNum = 0; pcAlaNum < MAX_PULSEALARMS; pcAlaNum++)
             {
                 _packetBuffer[_pktPos++] = pcAlarmInfo[pcAlaNum].controlFlags;
                 BuildPacketAddUInt32(pcAlarmInfo[pcAlaNum].triggerValue);
 
                 // Write escalation config settings
-                for (int escNum = 0; escNum < 4; escNum++)
+                for (int escNum = 0; escNum < MAX_ESCALATIONS; escNum++)
                 {
                     // Wr 16 bit time delay (MSB/LSB)
                     BuildPacketAddUInt16(pcAlarmInfo[pcAlaNum].escInfo[escNum].timeDelayS);

@@ -123,7 +123,7 @@ namespace PelnoNor
     /// <summary>
     /// This buffer and _pktPos are not used by the receive path here, which uses mRcvBuffer.
     /// </summary>
-    private byte[] _packetBuffer = new byte[1500];
+    private byte[] _packetBuffer = new byte[MAX_PACKET_SIZE];
     private int _pktPos = 0;
     private string mPortName = String.Empty;
     private bool mfIssuedDisconnectEvent = false;
@@ -183,12 +183,12 @@ namespace PelnoNor
       mhtPacketHandlers = new Hashtable();
       // Each key is the sub-command code read from bytes 22-23 of a reply; Hashtable.Add throws if
       // two commands share a code.
-      mhtPacketHandlers.Add(0, new PktHandler(Internal_HelloReply));
+      mhtPacketHandlers.Add(SYS_CMD_HELLO, new PktHandler(Internal_HelloReply));
       // Workshop commands
-      mhtPacketHandlers.Add(1, new PktHandler(Internal_HeartbeatReply));
-      mhtPacketHandlers.Add(2, new PktHandler(Internal_GetFixedSystemReply));
-      mhtPacketHandlers.Add(4, new PktHandler(Internal_SetRTCReply));
-      mhtPacketHandlers.Add(5, new PktHandler(Internal_SetRTUNameReply));
+      mhtPacketHandlers.Add(SYS_CMD_HEARTBEAT, new PktHandler(Internal_HeartbeatReply));
+      mhtPacketHandlers.Add(SYS_CMD_FIXED_SYSTEM, new PktHandler(Internal_GetFixedSystemReply));
+      mhtPacketHandlers.Add(SYS_CMD_SET_RTC, new PktHandler(Internal_SetRTCReply));
+      mhtPacketHandlers.Add(SYS_CMD_SET_RTUNAME, new PktHandler(Internal_SetRTUNameReply));
       mhtPacketHandlers.Add((int)WSYS_CMD_SET_RUN_HRS, new PktHandler(Internal_SetRunHoursReply));
       mhtPacketHandlers.Add((int)WSYS_CMD_GET_RUN_HRS, new PktHandler(Internal_GetRunHoursReply));
       mhtPacketHandlers.Add((int)WSYS_CMD_CLEAR_ERRLOG, new PktHandler(Internal_ClearErrorLog));
@@ -482,15 +482,15 @@ namespace PelnoNor
       {
         // Twenty-four bytes is the fixed header size; fewer cannot hold the preamble, the length
         // field and the sub-command code, so the method waits for more data.
-        if (mRcvBuffer.Count < 24)
+        if (mRcvBuffer.Count < PACKET_HEAD_SIZE)
           return;
         // do validation as we go
         bool fDone = false;
         while (!fDone)
         {
           // Check if the preamble matches
-          if ((mRcvBuffer[0] == 0x02) &&
-              (mRcvBuffer[1] == 0x16) &&
+          if ((mRcvBuffer[0] == PACKET_SYNC_1) &&
+              (mRcvBuffer[1] == PACKET_SYNC_2) &&
               (mRcvBuffer[2] == PACKET_SYNC_3))
           {
             fDone = true;
@@ -499,23 +499,23 @@ namespace PelnoNor
           // Bytes that do not start a preamble are dropped one at a time, so the parser resyncs on
           // the next 0x02 0x16 sequence after noise or a partial frame.
           mRcvBuffer.RemoveAt(0);
-          if (mRcvBuffer.Count < 24)
+          if (mRcvBuffer.Count < PACKET_HEAD_SIZE)
             return;
         }
         // If the packet length is indicated
-        int pktLength = mRcvBuffer[20] * 256 + mRcvBuffer[21];
+        int pktLength = mRcvBuffer[POS_LENHI] * 256 + mRcvBuffer[POS_LENLO];
         // The frame is a 24-byte header plus the payload length from bytes 20-21 (big-endian); a
         // 10-byte payload needs 34 buffered bytes before anything is taken out.
-        if (mRcvBuffer.Count < 24+pktLength)
+        if (mRcvBuffer.Count < PACKET_HEAD_SIZE+pktLength)
           return;
 
         pktList = new List<byte>();
-        pktLen = 24 + pktLength;
+        pktLen = PACKET_HEAD_SIZE + pktLength;
         pktList.AddRange(ByteListHelper.SubByteList(mRcvBuffer, 0, pktLen));
       }
       // The sub-command code sits in header bytes 22-23, high byte first, and is the key into the
       // handler table.
-      int subCmdCode = (pktList[22] << 8) + pktList[23];
+      int subCmdCode = (pktList[POS_CMD] << 8) + pktList[POS_SUBCMD];
       // Codes with no registered handler are still removed from the buffer below but leave the
       // reply timeout running.
       PktHandler handler = mhtPacketHandlers[subCmdCode] as PktHandler;

@@ -55,7 +55,7 @@ namespace PelnoNor
         private void Internal_ReadIOConfig(Byte[] packet)
         {
             // Reply fields start at offset 24; the bytes before it are not read here.
-            int index = 24;
+            int index = POS_MSG_START;
 
             Byte slot = packet[index++];
             Byte cardtype = packet[index++];
@@ -71,7 +71,7 @@ namespace PelnoNor
 
         private void Internal_WriteIOConfig(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
 
             Byte slot = packet[index++];
             // The event carries the result byte as its error flags, so listeners are told whether
@@ -84,7 +84,7 @@ namespace PelnoNor
 
         private void Internal_ReadDIValues(Byte[] packet)
         {
-            Byte startpoint = packet[24];
+            Byte startpoint = packet[POS_MSG_START];
             Byte endpoint = packet[25];
             Byte result = packet[26];
             int index = 27;
@@ -122,7 +122,7 @@ namespace PelnoNor
 
         private void Internal_ReadDIProps(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
 
             Byte port = packet[index++];
             Byte result = packet[index++];
@@ -140,7 +140,7 @@ namespace PelnoNor
 
         private void Internal_WriteDIProps(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
 
             Byte port = packet[index++];
             Byte result = packet[index++];
@@ -150,7 +150,7 @@ namespace PelnoNor
 
         private void Internal_ReadDIName(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
 
             Byte port = packet[index++];
             Byte result = packet[index++];
@@ -177,7 +177,7 @@ namespace PelnoNor
 
         private void Internal_WriteDIName(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
 
             Byte port = packet[index++];
             Byte result = packet[index++];
@@ -187,7 +187,7 @@ namespace PelnoNor
 
         private void Internal_ReadDILoggingConf(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
 
             Byte port = packet[index++];
             Byte result = packet[index++];
@@ -207,7 +207,7 @@ namespace PelnoNor
 
         private void Internal_WriteDILoggingConf(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
 
             Byte port = packet[index++];
             Byte result = packet[index++];
@@ -217,7 +217,7 @@ namespace PelnoNor
 
         private void Internal_ReadDOValues(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
             Byte port = packet[index++];
             Byte ret = packet[index++];
             Byte result = packet[index++];
@@ -254,7 +254,7 @@ namespace PelnoNor
 
         private void Internal_WriteDOValues(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
             Byte port = packet[index++];
             Byte ret = packet[index++];
             Byte result = packet[index++];
@@ -266,7 +266,7 @@ namespace PelnoNor
 
         private void Internal_ReadDOProps(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
 
             Byte port = packet[index++];
             Byte result = packet[index++];
@@ -291,7 +291,7 @@ namespace PelnoNor
 
         private void Internal_WriteDOProps(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
 
             Byte port = packet[index++];
             Byte result = packet[index++];
@@ -301,7 +301,7 @@ namespace PelnoNor
 
         private void Internal_ReadDOName(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
 
             Byte port = packet[index++];
             Byte result = packet[index++];
@@ -326,7 +326,7 @@ namespace PelnoNor
 
         private void Internal_WriteDOName(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
 
             Byte port = packet[index++];
             Byte result = packet[index++];
@@ -336,7 +336,7 @@ namespace PelnoNor
 
         private void Internal_ReadDOLoggingConf(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
 
             Byte port = packet[index++];
             Byte result = packet[index++];
@@ -354,7 +354,7 @@ namespace PelnoNor
 
         private void Internal_WriteDOLoggingConf(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
 
             Byte port = packet[index++];
             Byte result = packet[index++];
@@ -364,7 +364,7 @@ namespace PelnoNor
 
         private void Internal_ReadAIValues(Byte[] packet)
         {
-            Byte startpoint = packet[24];
+            Byte startpoint = packet[POS_MSG_START];
             Byte endpoint = packet[25];
             Byte result = packet[26];
             int index = 27;
@@ -397,7 +397,7 @@ namespace PelnoNor
 
         private void Internal_ReadAIProps(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
 
             Byte point = packet[index++];
             Byte result = packet[index++];
@@ -434,7 +434,7 @@ namespace PelnoNor
 
         private void Internal_WriteAIProps(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
 
             Byte point = packet[index++];
             Byte result = packet[index++];
@@ -444,7 +444,7 @@ namespace PelnoNor
 
         private void Internal_ReadAIName(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
 
             Byte point = packet[index++];
             Byte result = packet[index++];
@@ -471,7 +471,7 @@ namespace PelnoNor
 
                 // Units take a fixed 8-byte field; reading stops at the first zero byte, and a
                 // field that is full with no zero gives 8 characters.
-                for (int loop = 0; loop < 8; loop++)
+                for (int loop = 0; loop < MAX_SCALEUNITSNAME; loop++)
                 {
                     if (packet[index + loop] == 0)
                         break;
@@ -482,14 +482,14 @@ namespace PelnoNor
                 if (units.Length == 0)
                     units = "Units";
 
-                index += 8;
+                index += MAX_SCALEUNITSNAME;
             }
             RaiseEvent(PacketReadAINameReply, new object[] { result, point, name, units });
         }
 
         private void Internal_WriteAIName(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
 
             Byte point = packet[index++];
             Byte result = packet[index++];
@@ -499,7 +499,7 @@ namespace PelnoNor
 
         private void Internal_ReadAILoggingConf(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
 
             Byte point = packet[index++];
             Byte result = packet[index++];
@@ -525,7 +525,7 @@ namespace PelnoNor
 
         private void Internal_WriteAILoggingConf(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
 
             Byte point = packet[index++];
             Byte result = packet[index++];
@@ -535,7 +535,7 @@ namespace PelnoNor
 
         private void Internal_ReadAOValues(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
 
             Byte point = packet[index++];
             Byte ret = packet[index++];
@@ -564,7 +564,7 @@ namespace PelnoNor
 
         private void Internal_WriteAOValues(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
 
             Byte point = packet[index++];
             Byte ret = packet[index++];
@@ -575,7 +575,7 @@ namespace PelnoNor
 
         private void Internal_ReadAOProps(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
 
             Byte point = packet[index++];
             Byte result = packet[index++];
@@ -606,7 +606,7 @@ namespace PelnoNor
 
         private void Internal_WriteAOProps(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
 
             Byte point = packet[index++];
             Byte result = packet[index++];
@@ -616,7 +616,7 @@ namespace PelnoNor
 
         private void Internal_ReadAOName(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
 
             Byte point = packet[index++];
             Byte result = packet[index++];
@@ -629,7 +629,7 @@ namespace PelnoNor
                 name = PacketExtractString(ref packet, ref index, MAX_POINTNAME);
                 if (name.Length == 0)
                     name = "Unused";
-                units = PacketExtractString(ref packet, ref index, 8);
+                units = PacketExtractString(ref packet, ref index, MAX_SCALEUNITSNAME);
                 if (units.Length == 0)
                     units = "Units";
             }
@@ -638,7 +638,7 @@ namespace PelnoNor
 
         private void Internal_WriteAOName(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
 
             Byte point = packet[index++];
             Byte result = packet[index++];
@@ -647,7 +647,7 @@ namespace PelnoNor
         }
         private void Internal_ReadAOLoggingConf(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
 
             Byte point = packet[index++];
             Byte result = packet[index++];
@@ -671,7 +671,7 @@ namespace PelnoNor
 
         private void Internal_WriteAOLoggingConf(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
 
             Byte point = packet[index++];
             Byte result = packet[index++];
@@ -681,7 +681,7 @@ namespace PelnoNor
 
         private void Internal_ReadPulseCounters(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
             Byte port = packet[index++];
             Byte ret = packet[index++];
             Byte result = packet[index++];
@@ -709,7 +709,7 @@ namespace PelnoNor
 
         private void Internal_WritePulseCounters(Byte[] packet)
         {
-            int index = 24;
+            int index = POS_MSG_START;
             Byte port = packet[index++];
             Byte ret = packet[index++];
             Byte result = packet[index++];

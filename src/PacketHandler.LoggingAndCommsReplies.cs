@@ -13,7 +13,7 @@ namespace PelnoNor
             //58 06 05 ff FF 0b FE FD 08 80 02 00 00 00 00 10 05 FC
             //first bytes after command: CH FLAG
 
-            int bptr = 24;
+            int bptr = POS_MSG_START;
 
             byte channel = packet[bptr++];
             byte flags = packet[bptr++];
@@ -38,7 +38,7 @@ namespace PelnoNor
         private void Internal_ReadAOCalib(byte[] packet)
         {
             //58 06 09 ff FF 0f FE FD 0c 80 02 00 00 00 00 00 00 06 FA
-            int bptr = 24;
+            int bptr = POS_MSG_START;
 
             byte channel = packet[bptr++];
             byte flags = packet[bptr++];
@@ -64,7 +64,7 @@ namespace PelnoNor
         {
             //58 06 06 ff ff 0f fe fd 09 80 02 00 ff 00 09
             //first bytes after command: CH FLAGS
-            int bptr = 24;
+            int bptr = POS_MSG_START;
 
             byte channel = packet[bptr++];
             byte flags = packet[bptr++];
@@ -78,7 +78,7 @@ namespace PelnoNor
         private void Internal_WriteAOCalib(byte[] packet)
         {
             //58 06 06 ff FF 10 FE FD 0a 80 02 00 ff 00 05 
-            int bptr = 24;
+            int bptr = POS_MSG_START;
 
             byte channel = packet[bptr++];
             byte flags = packet[bptr++];
@@ -91,7 +91,7 @@ namespace PelnoNor
         {
             //58 06 0b ff FF 3A FE FD 0e 80 fe 00 00 00 00 00 00 00 00 53 00 00 36 FC 
             //58 06 07 ff FF 29 FE FD 0a 80 03 FF 74 
-            int bptr = 24;
+            int bptr = POS_MSG_START;
 
             byte channel = packet[bptr++];
             byte flags = packet[bptr++];
@@ -114,7 +114,7 @@ namespace PelnoNor
         private void Internal_WritePCLoggingConf(byte[] packet)
         {
             //58 06 07 ff FF 3B FE FD 0e 80 03 00 b4 
-            int bptr = 24;
+            int bptr = POS_MSG_START;
             byte channel = packet[bptr++];
             byte flags = packet[bptr++];
 
@@ -163,9 +163,9 @@ namespace PelnoNor
         private void Internal_ReadDataLoggingByPeriod(byte[] packet)
         {
             //58 06 37 ff FF 3C FE FD 34 83 05 FF 04 6C BF 01 00 00 02 00 12 00 00 00 02 00 07 00 00 00 00 00 0E 00 00 C9 D3 00 00 00 02 00 19 00 00 D9 7A 06 00 FF 00 CF 
-            int dataLength = packet[20] * 256 + (int)packet[POS_LENLO];
+            int dataLength = packet[POS_LENHI] * 256 + (int)packet[POS_LENLO];
 
-            int bptr = 24;
+            int bptr = POS_MSG_START;
 
             byte channel = packet[bptr++];
             uint lastPeriod = 0;
@@ -197,9 +197,9 @@ namespace PelnoNor
         private void Internal_ReadDataLoggingContinue(byte[] packet)
         {
             //58 06 37 ff 05 0f fe fd 34 86 05 ff 1f 6c bf 01 00 00 02 00 0a 00 00 00 02 00 07 00 00 00 00 00 00 00 00 d9 7a fb 29 00 00 00 00 00 00 00 00 2e 6e 06 00 00 ab 
-            int dataLength = packet[20] * 256 + (int)packet[POS_LENLO]; 
+            int dataLength = packet[POS_LENHI] * 256 + (int)packet[POS_LENLO]; 
 
-            int bptr = 24;
+            int bptr = POS_MSG_START;
 
             byte channel = packet[bptr++];
             uint lastPeriod = 0;
@@ -246,12 +246,12 @@ namespace PelnoNor
         private void Internal_ReadPeripheralConfig(byte[] packet)
         {
             //58 06 0B 00 F6 05 FE FD 08 91 00 84 00 00 21 3D CA 
-            int ports = ClampToPacket(packet, 24, packet[POS_LENLO] - 2) / 4;  
+            int ports = ClampToPacket(packet, POS_MSG_START, packet[POS_LENLO] - 2) / 4;  
             UInt32[] data = new UInt32[0];
             // When no whole word is present, the event carries an empty array rather than null.
             if (ports > 0)
             {
-                int bptr = 24;
+                int bptr = POS_MSG_START;
                 data = new UInt32[ports];
                 for (int i = 0; i < ports; i++)
                     data[i] = PacketExtractUInt32(ref packet, ref bptr);
@@ -269,7 +269,7 @@ namespace PelnoNor
         private void Internal_WritePeripheralConfig(byte[] packet)
         {
             //58 06 0A 00 F7 05 FE FD 07 92 00 00 BE 67 00
-            byte ports = packet[24];
+            byte ports = packet[POS_MSG_START];
             RaiseEvent(PacketUserPeripheralWriteReply, new object[] { ports });
 
         }
@@ -281,7 +281,7 @@ namespace PelnoNor
         private void Internal_ReadHopeConfig(byte[] packet)
         {
             //58 06 0E FF FF 1F FE FD 0B 97 00  C6  80   00 0E  2E   C0 00
-            int bptr = 24;
+            int bptr = POS_MSG_START;
 
             byte channel = packet[bptr++];
 
@@ -323,7 +323,7 @@ namespace PelnoNor
         {
             //58 06 0A FF FF 20 FE FD 0C 98 00 F3 48 BF 00
 
-            byte channel = packet[24];
+            byte channel = packet[POS_MSG_START];
             RaiseEvent(PacketUserPeripheralWriteHopeConfigReply, new object[] { channel});
 
         }
@@ -359,7 +359,7 @@ namespace PelnoNor
         /// <param name="packet"></param>
         private void Internal_PeripheralForward(byte[] packet)
         {
-            int bptr = 24;
+            int bptr = POS_MSG_START;
 
             byte channelFlags = packet[bptr++];
             byte[] hexPacket = new byte[0];
@@ -367,7 +367,7 @@ namespace PelnoNor
             // carries an empty array.
             if (channelFlags == 0)  //read 
             {
-                int packetLength = (int)packet[20] * 256 + packet[POS_LENLO];
+                int packetLength = (int)packet[POS_LENHI] * 256 + packet[POS_LENLO];
                 // The payload length is taken over the 3 bytes that come before the forwarded
                 // data. What remains is clamped to the bytes actually received.
                 int peripheralLength = ClampToPacket(packet, bptr, (int)packetLength - 3);  //flags and addr removed
@@ -386,7 +386,7 @@ namespace PelnoNor
         private void Internal_ReadSerialBoardConfig(byte[] packet)  
         {
             //58 06 08 00 0F 09 FE FD 05 90 00 00 00 44 0B 
-            int bptr = 24;
+            int bptr = POS_MSG_START;
 
             byte channel = packet[bptr++];
  
@@ -409,7 +409,7 @@ namespace PelnoNor
         private void Internal_WriteSerialBoardConfig(byte[] packet)
         {
             //58 06 0A 01 F 11 FE FD 07 92 00 00 BE 67 00
-            int bptr = 24;
+            int bptr = POS_MSG_START;
 
             byte channel = packet[bptr++];
             RaiseEvent(PacketPeripheralWriteSerialBoardConfigReply, new object[] { channel });
@@ -423,7 +423,7 @@ namespace PelnoNor
         private void Internal_ReadHopeCust(byte[] packet)
         {
             //58 06 08 FF 0F 27 FE FD 05 a0 00 7f 44 53 
-            int bptr = 24;
+            int bptr = POS_MSG_START;
 
 
             byte channel = packet[bptr++];
@@ -445,7 +445,7 @@ namespace PelnoNor
         private void Internal_WriteHopeCust(byte[] packet)
         {
             //58 06 0A FF 10 29 FE FD 07 a1 00 00 c5 41 
-            byte channel = packet[24];
+            byte channel = packet[POS_MSG_START];
             RaiseEvent(PacketPeripheralWriteHopeCustReply, new object[] { channel});
 
         }
@@ -489,14 +489,14 @@ namespace PelnoNor
         {
             // The 2 header bytes are excluded from the low length byte. The remaining
             // configuration block is passed on raw for the subscriber to decode.
-            int dataLength = ClampToPacket(packet, 24, (int)packet[POS_LENLO] - 2);
+            int dataLength = ClampToPacket(packet, POS_MSG_START, (int)packet[POS_LENLO] - 2);
 
             byte[] newData = new byte[0];
             if (dataLength > 0)
             {
                 newData = new byte[dataLength];
                 for (int i = 0; i < dataLength; i++)
-                    newData[i] = packet[24 + i];
+                    newData[i] = packet[POS_MSG_START + i];
             }
 
             RaiseEvent(PacketLinkLayerReadConfigReply, new object[] { newData });
@@ -509,7 +509,7 @@ namespace PelnoNor
         /// <param name="packet"></param>
         private void Internal_LinkLayerWriteConfig(byte[] packet)
         {
-            int bptr = 24;
+            int bptr = POS_MSG_START;
 
             byte mode = packet[bptr++];
           
@@ -526,7 +526,7 @@ namespace PelnoNor
         {
             //58 06 76 00 05 2b fe fd 71 a9 00 00 05 c0 07 d0 03 
 
-            int bptr = 24;
+            int bptr = POS_MSG_START;
             byte mode = packet[bptr++];
             byte info = 0;
             byte period = 0;
@@ -581,7 +581,7 @@ namespace PelnoNor
         /// <param name="packet"></param>
         private void Internal_LinkLayerWriteGPRSConfig(byte[] packet)
         {
-            int bptr = 24;
+            int bptr = POS_MSG_START;
 
             byte mode = packet[bptr++];
             RaiseEvent(PacketLinkLayerWriteGPRSConfigReply, new object[] { mode });
@@ -594,7 +594,7 @@ namespace PelnoNor
         /// <param name="packet"></param>
         private void Internal_LinkLayerReadSMSConfig(byte[] packet)
         {
-            int bptr = 24;
+            int bptr = POS_MSG_START;
             byte mode = packet[bptr++];
             byte numbers = 0;
             byte action = 0;
@@ -634,7 +634,7 @@ namespace PelnoNor
         /// <param name="packet"></param>
         private void Internal_LinkLayerWriteSMSConfig(byte[] packet)
         {
-            int bptr = 24;
+            int bptr = POS_MSG_START;
 
             byte mode = packet[bptr++];
             RaiseEvent(PacketLinkLayerWriteSMSConfigReply, new object[] { mode });
@@ -679,14 +679,14 @@ namespace PelnoNor
         {
             // Works the same way as the link-layer read: the 2 header bytes are dropped, the
             // length is clamped to the received bytes, and the block is forwarded raw.
-            int fixupData = ClampToPacket(packet, 24, (int)packet[POS_LENLO] - 2);
+            int fixupData = ClampToPacket(packet, POS_MSG_START, (int)packet[POS_LENLO] - 2);
 
             byte[] newData = new byte[0];
             if (fixupData > 0)
             {
                 newData = new byte[fixupData];
                 for (int i = 0; i < fixupData; i++)
-                    newData[i] = packet[24 + i];
+                    newData[i] = packet[POS_MSG_START + i];
             }
 
             RaiseEvent(PacketProtocolReadConfigurationReply, new object[] { newData });
@@ -701,7 +701,7 @@ namespace PelnoNor
         private void Internal_WriteProtocolConfiguration(byte[] packet)
         {
             //58 06 06 00 F5 05 FE FD 03 82 00 4E A0
-            int bptr = 24;
+            int bptr = POS_MSG_START;
 
             byte mode = packet[bptr++];
 
@@ -716,7 +716,7 @@ namespace PelnoNor
         private void Internal_ReadP2PConfiguration(byte[] packet)
         {
             //58 06 78 00 50 36 FE FD 6D A7 00 00 05 00 06 00 03 00 01 01 01 01 00 4D D2 AF 
-            int bptr = 24;
+            int bptr = POS_MSG_START;
             byte mode = packet[bptr++];
             byte option = 0;
             ushort interval = 0;
@@ -755,7 +755,7 @@ namespace PelnoNor
         private void Internal_WriteP2PConfiguration(byte[] packet)
         {
             //58 06 07 00 B9 37 FE FD 04 A4 00 00 DF 08 00 
-            int bptr = 24;
+            int bptr = POS_MSG_START;
 
             byte mode = packet[bptr++];
  
@@ -772,7 +772,7 @@ namespace PelnoNor
         private void Internal_ReadLegacySerialBoardAddress(byte[] packet)
         {
             //58 06 11 00 01 00 01 FE FD 0E 88 00 0A 00 FE 00 ED 00 FD 00 7E 02 01 F6 C4 
-            int bptr = 24;
+            int bptr = POS_MSG_START;
 
             byte addr = packet[bptr++];
             RaiseEvent(PacketProtocolReadLegacyCommsAddressReply, new object[] { addr });

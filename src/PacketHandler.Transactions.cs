@@ -315,7 +315,7 @@ namespace PelnoNor
             
             BuildPacketAddString(pointName, MAX_POINTNAME);
             // The units string is limited to 8 here, while the point name uses MAX_POINTNAME.
-            BuildPacketAddString(scaleUnits, 8);
+            BuildPacketAddString(scaleUnits, MAX_SCALEUNITSNAME);
 
             BuildPacketSend();
         }
@@ -425,7 +425,7 @@ namespace PelnoNor
             _packetBuffer[_pktPos++] = pointId;
             
             BuildPacketAddString(pointName, MAX_POINTNAME);
-            BuildPacketAddString(scaleUnits, 8);
+            BuildPacketAddString(scaleUnits, MAX_SCALEUNITSNAME);
                                     
             BuildPacketSend();
         }

@@ -354,13 +354,13 @@ namespace PelnoNor
 			_packetBuffer[1] = PACKET_SYNC_2;
 			_packetBuffer[2] = PACKET_SYNC_3;
 
-			_packetBuffer[3] = VER_NO;
-			_packetBuffer[4] = TIME_TO_LIVE;
+			_packetBuffer[POS_VER] = VER_NO;
+			_packetBuffer[POS_TTL] = TIME_TO_LIVE;
 
 			// Destination address, bytes 5 to 10, is all 0xFF. Source address bytes 11 to 16 are
 			// not written here and keep whatever the buffer already held.
 			for(int i=0; i<6; i++)
-				_packetBuffer[5+i] = 0xFF;
+				_packetBuffer[POS_DEST_ADDR+i] = 0xFF;
 
 			_packetBuffer[POS_ERROR_FLAGS] = 0;
 			// Delivery flags byte is 50, the value of MAX_RTUNAME.
@@ -417,8 +417,8 @@ namespace PelnoNor
 			// CRC covers the version byte through the end of the payload, and leaves out the three
 			// sync bytes. For a bare Hello, _pktPos is 24, so the CRC runs over 21 bytes and the
 			// sent packet is 26 bytes.
-			int nstart = POS_SYNC+3;			// calc crc from version byte onwards
-			int nlen = _pktPos - (POS_SYNC+3);	// up to end of packet
+			int nstart = POS_VER;			// calc crc from version byte onwards
+			int nlen = _pktPos - POS_VER;	// up to end of packet
 
 			ushort crc = CRC16.Make(ref _packetBuffer, nstart, nlen);
 
