@@ -189,128 +189,128 @@ namespace PelnoNor
       mhtPacketHandlers.Add(SYS_CMD_FIXED_SYSTEM, new PktHandler(Internal_GetFixedSystemReply));
       mhtPacketHandlers.Add(SYS_CMD_SET_RTC, new PktHandler(Internal_SetRTCReply));
       mhtPacketHandlers.Add(SYS_CMD_SET_RTUNAME, new PktHandler(Internal_SetRTUNameReply));
-      mhtPacketHandlers.Add((int)WSYS_CMD_SET_RUN_HRS, new PktHandler(Internal_SetRunHoursReply));
-      mhtPacketHandlers.Add((int)WSYS_CMD_GET_RUN_HRS, new PktHandler(Internal_GetRunHoursReply));
-      mhtPacketHandlers.Add((int)WSYS_CMD_CLEAR_ERRLOG, new PktHandler(Internal_ClearErrorLog));
-      mhtPacketHandlers.Add((int)WSYS_CMD_READ_ERRLOG, new PktHandler(Internal_ReadErrorLog));
-      mhtPacketHandlers.Add((int)WSYS_CMD_WRITE_RTC_CAL, new PktHandler(Internal_SetRTCCalibReply));
-      mhtPacketHandlers.Add((int)WSYS_CMD_READ_RTC_CAL, new PktHandler(Internal_GetRTCCalibReply));
-      mhtPacketHandlers.Add((int)WSYS_CMD_GET_DIAGS, new PktHandler(Internal_WorkshopGetDiags));
+      mhtPacketHandlers.Add(WSYS_CMD_SET_RUN_HRS, new PktHandler(Internal_SetRunHoursReply));
+      mhtPacketHandlers.Add(WSYS_CMD_GET_RUN_HRS, new PktHandler(Internal_GetRunHoursReply));
+      mhtPacketHandlers.Add(WSYS_CMD_CLEAR_ERRLOG, new PktHandler(Internal_ClearErrorLog));
+      mhtPacketHandlers.Add(WSYS_CMD_READ_ERRLOG, new PktHandler(Internal_ReadErrorLog));
+      mhtPacketHandlers.Add(WSYS_CMD_WRITE_RTC_CAL, new PktHandler(Internal_SetRTCCalibReply));
+      mhtPacketHandlers.Add(WSYS_CMD_READ_RTC_CAL, new PktHandler(Internal_GetRTCCalibReply));
+      mhtPacketHandlers.Add(WSYS_CMD_GET_DIAGS, new PktHandler(Internal_WorkshopGetDiags));
       // IO subsystem
-      mhtPacketHandlers.Add((int)IO_CMD_READ_IO_CFG, new PktHandler(Internal_ReadIOConfig));
-      mhtPacketHandlers.Add((int)IO_CMD_WRITE_IO_CFG, new PktHandler(Internal_WriteIOConfig));
+      mhtPacketHandlers.Add(IO_CMD_READ_IO_CFG, new PktHandler(Internal_ReadIOConfig));
+      mhtPacketHandlers.Add(IO_CMD_WRITE_IO_CFG, new PktHandler(Internal_WriteIOConfig));
 
-      mhtPacketHandlers.Add((int)IO_CMD_READ_DI_VALUES, new PktHandler(Internal_ReadDIValues));
-      mhtPacketHandlers.Add((int)IO_CMD_READ_DI_PROPS, new PktHandler(Internal_ReadDIProps));
-      mhtPacketHandlers.Add((int)IO_CMD_WRITE_DI_PROPS, new PktHandler(Internal_WriteDIProps));
-      mhtPacketHandlers.Add((int)IO_CMD_READ_DI_NAME, new PktHandler(Internal_ReadDIName));
-      mhtPacketHandlers.Add((int)IO_CMD_WRITE_DI_NAME, new PktHandler(Internal_WriteDIName));
-      mhtPacketHandlers.Add((int)IO_CMD_READ_DI_LOGGING_CONF, new PktHandler(Internal_ReadDILoggingConf));
-      mhtPacketHandlers.Add((int)IO_CMD_WRITE_DI_LOGGING_CONF, new PktHandler(Internal_WriteDILoggingConf));
-      mhtPacketHandlers.Add((int)IO_CMD_READ_DO_VALUES, new PktHandler(Internal_ReadDOValues));
-      mhtPacketHandlers.Add((int)IO_CMD_WRITE_DO_VALUES, new PktHandler(Internal_WriteDOValues));
-      mhtPacketHandlers.Add((int)IO_CMD_READ_DO_PROPS, new PktHandler(Internal_ReadDOProps));
-      mhtPacketHandlers.Add((int)IO_CMD_WRITE_DO_PROPS, new PktHandler(Internal_WriteDOProps));
-      mhtPacketHandlers.Add((int)IO_CMD_READ_DO_NAME, new PktHandler(Internal_ReadDOName));
-      mhtPacketHandlers.Add((int)IO_CMD_WRITE_DO_NAME, new PktHandler(Internal_WriteDOName));
-      mhtPacketHandlers.Add((int)IO_CMD_READ_DO_LOGGING_CONF, new PktHandler(Internal_ReadDOLoggingConf));
-      mhtPacketHandlers.Add((int)IO_CMD_WRITE_DO_LOGGING_CONF, new PktHandler(Internal_WriteDOLoggingConf));
-      mhtPacketHandlers.Add((int)IO_CMD_READ_AI_VALUES, new PktHandler(Internal_ReadAIValues));
-      mhtPacketHandlers.Add((int)IO_CMD_READ_AI_PROPS, new PktHandler(Internal_ReadAIProps));
-      mhtPacketHandlers.Add((int)IO_CMD_WRITE_AI_PROPS, new PktHandler(Internal_WriteAIProps));
-      mhtPacketHandlers.Add((int)IO_CMD_READ_AI_NAME, new PktHandler(Internal_ReadAIName));
-      mhtPacketHandlers.Add((int)IO_CMD_WRITE_AI_NAME, new PktHandler(Internal_WriteAIName));
-      mhtPacketHandlers.Add((int)IO_CMD_READ_AI_LOGGING_CONF, new PktHandler(Internal_ReadAILoggingConf));
-      mhtPacketHandlers.Add((int)IO_CMD_WRITE_AI_LOGGING_CONF, new PktHandler(Internal_WriteAILoggingConf));
-      mhtPacketHandlers.Add((int)IO_CMD_READ_AO_VALUES, new PktHandler(Internal_ReadAOValues));
-      mhtPacketHandlers.Add((int)IO_CMD_WRITE_AO_VALUES, new PktHandler(Internal_WriteAOValues));
-      mhtPacketHandlers.Add((int)IO_CMD_READ_AO_PROPS, new PktHandler(Internal_ReadAOProps));
-      mhtPacketHandlers.Add((int)IO_CMD_WRITE_AO_PROPS, new PktHandler(Internal_WriteAOProps));
-      mhtPacketHandlers.Add((int)IO_CMD_READ_AO_NAME, new PktHandler(Internal_ReadAOName));
-      mhtPacketHandlers.Add((int)IO_CMD_WRITE_AO_NAME, new PktHandler(Internal_WriteAOName));
-      mhtPacketHandlers.Add((int)IO_CMD_READ_AO_LOGGING_CONF, new PktHandler(Internal_ReadAOLoggingConf));
-      mhtPacketHandlers.Add((int)IO_CMD_WRITE_AO_LOGGING_CONF, new PktHandler(Internal_WriteAOLoggingConf));
-      mhtPacketHandlers.Add((int)IO_CMD_READ_PC_LOGGING_CONF, new PktHandler(Internal_ReadPCLoggingConf));
-      mhtPacketHandlers.Add((int)IO_CMD_WRITE_PC_LOGGING_CONF, new PktHandler(Internal_WritePCLoggingConf));
-      mhtPacketHandlers.Add((int)IO_CMD_CLEAR_DATALOG_RECORDS, new PktHandler(Internal_ClearDataLoggingRecords));
-      mhtPacketHandlers.Add((int)IO_CMD_CLEAR_DATALOG_CONF, new PktHandler(Internal_ClearDataLoggingConfig));
-      mhtPacketHandlers.Add((int)IO_CMD_READ_DATALOG_BY_PERIOD, new PktHandler(Internal_ReadDataLoggingByPeriod));
-      mhtPacketHandlers.Add((int)IO_CMD_READ_DATALOG_CONTINUE, new PktHandler(Internal_ReadDataLoggingContinue));
-      mhtPacketHandlers.Add((int)IO_CMD_READ_PULSE_COUNT, new PktHandler(Internal_ReadPulseCounters));
-      mhtPacketHandlers.Add((int)IO_CMD_WRITE_PULSE_COUNT, new PktHandler(Internal_WritePulseCounters));
-      mhtPacketHandlers.Add((int)WIO_CMD_READ_AI_CAL, new PktHandler(Internal_ReadAICalib));
-      mhtPacketHandlers.Add((int)WIO_CMD_WRITE_AI_CAL, new PktHandler(Internal_WriteAICalib));
-      mhtPacketHandlers.Add((int)WIO_CMD_READ_AO_CAL, new PktHandler(Internal_ReadAOCalib));
-      mhtPacketHandlers.Add((int)WIO_CMD_WRITE_AO_CAL, new PktHandler(Internal_WriteAOCalib));
+      mhtPacketHandlers.Add(IO_CMD_READ_DI_VALUES, new PktHandler(Internal_ReadDIValues));
+      mhtPacketHandlers.Add(IO_CMD_READ_DI_PROPS, new PktHandler(Internal_ReadDIProps));
+      mhtPacketHandlers.Add(IO_CMD_WRITE_DI_PROPS, new PktHandler(Internal_WriteDIProps));
+      mhtPacketHandlers.Add(IO_CMD_READ_DI_NAME, new PktHandler(Internal_ReadDIName));
+      mhtPacketHandlers.Add(IO_CMD_WRITE_DI_NAME, new PktHandler(Internal_WriteDIName));
+      mhtPacketHandlers.Add(IO_CMD_READ_DI_LOGGING_CONF, new PktHandler(Internal_ReadDILoggingConf));
+      mhtPacketHandlers.Add(IO_CMD_WRITE_DI_LOGGING_CONF, new PktHandler(Internal_WriteDILoggingConf));
+      mhtPacketHandlers.Add(IO_CMD_READ_DO_VALUES, new PktHandler(Internal_ReadDOValues));
+      mhtPacketHandlers.Add(IO_CMD_WRITE_DO_VALUES, new PktHandler(Internal_WriteDOValues));
+      mhtPacketHandlers.Add(IO_CMD_READ_DO_PROPS, new PktHandler(Internal_ReadDOProps));
+      mhtPacketHandlers.Add(IO_CMD_WRITE_DO_PROPS, new PktHandler(Internal_WriteDOProps));
+      mhtPacketHandlers.Add(IO_CMD_READ_DO_NAME, new PktHandler(Internal_ReadDOName));
+      mhtPacketHandlers.Add(IO_CMD_WRITE_DO_NAME, new PktHandler(Internal_WriteDOName));
+      mhtPacketHandlers.Add(IO_CMD_READ_DO_LOGGING_CONF, new PktHandler(Internal_ReadDOLoggingConf));
+      mhtPacketHandlers.Add(IO_CMD_WRITE_DO_LOGGING_CONF, new PktHandler(Internal_WriteDOLoggingConf));
+      mhtPacketHandlers.Add(IO_CMD_READ_AI_VALUES, new PktHandler(Internal_ReadAIValues));
+      mhtPacketHandlers.Add(IO_CMD_READ_AI_PROPS, new PktHandler(Internal_ReadAIProps));
+      mhtPacketHandlers.Add(IO_CMD_WRITE_AI_PROPS, new PktHandler(Internal_WriteAIProps));
+      mhtPacketHandlers.Add(IO_CMD_READ_AI_NAME, new PktHandler(Internal_ReadAIName));
+      mhtPacketHandlers.Add(IO_CMD_WRITE_AI_NAME, new PktHandler(Internal_WriteAIName));
+      mhtPacketHandlers.Add(IO_CMD_READ_AI_LOGGING_CONF, new PktHandler(Internal_ReadAILoggingConf));
+      mhtPacketHandlers.Add(IO_CMD_WRITE_AI_LOGGING_CONF, new PktHandler(Internal_WriteAILoggingConf));
+      mhtPacketHandlers.Add(IO_CMD_READ_AO_VALUES, new PktHandler(Internal_ReadAOValues));
+      mhtPacketHandlers.Add(IO_CMD_WRITE_AO_VALUES, new PktHandler(Internal_WriteAOValues));
+      mhtPacketHandlers.Add(IO_CMD_READ_AO_PROPS, new PktHandler(Internal_ReadAOProps));
+      mhtPacketHandlers.Add(IO_CMD_WRITE_AO_PROPS, new PktHandler(Internal_WriteAOProps));
+      mhtPacketHandlers.Add(IO_CMD_READ_AO_NAME, new PktHandler(Internal_ReadAOName));
+      mhtPacketHandlers.Add(IO_CMD_WRITE_AO_NAME, new PktHandler(Internal_WriteAOName));
+      mhtPacketHandlers.Add(IO_CMD_READ_AO_LOGGING_CONF, new PktHandler(Internal_ReadAOLoggingConf));
+      mhtPacketHandlers.Add(IO_CMD_WRITE_AO_LOGGING_CONF, new PktHandler(Internal_WriteAOLoggingConf));
+      mhtPacketHandlers.Add(IO_CMD_READ_PC_LOGGING_CONF, new PktHandler(Internal_ReadPCLoggingConf));
+      mhtPacketHandlers.Add(IO_CMD_WRITE_PC_LOGGING_CONF, new PktHandler(Internal_WritePCLoggingConf));
+      mhtPacketHandlers.Add(IO_CMD_CLEAR_DATALOG_RECORDS, new PktHandler(Internal_ClearDataLoggingRecords));
+      mhtPacketHandlers.Add(IO_CMD_CLEAR_DATALOG_CONF, new PktHandler(Internal_ClearDataLoggingConfig));
+      mhtPacketHandlers.Add(IO_CMD_READ_DATALOG_BY_PERIOD, new PktHandler(Internal_ReadDataLoggingByPeriod));
+      mhtPacketHandlers.Add(IO_CMD_READ_DATALOG_CONTINUE, new PktHandler(Internal_ReadDataLoggingContinue));
+      mhtPacketHandlers.Add(IO_CMD_READ_PULSE_COUNT, new PktHandler(Internal_ReadPulseCounters));
+      mhtPacketHandlers.Add(IO_CMD_WRITE_PULSE_COUNT, new PktHandler(Internal_WritePulseCounters));
+      mhtPacketHandlers.Add(WIO_CMD_READ_AI_CAL, new PktHandler(Internal_ReadAICalib));
+      mhtPacketHandlers.Add(WIO_CMD_WRITE_AI_CAL, new PktHandler(Internal_WriteAICalib));
+      mhtPacketHandlers.Add(WIO_CMD_READ_AO_CAL, new PktHandler(Internal_ReadAOCalib));
+      mhtPacketHandlers.Add(WIO_CMD_WRITE_AO_CAL, new PktHandler(Internal_WriteAOCalib));
 
 
       // Peripheral advanced commands
-      mhtPacketHandlers.Add((int)PRP_CMD_READ_CFG, new PktHandler(Internal_ReadPeripheralConfig));
-      mhtPacketHandlers.Add((int)PRP_CMD_WRITE_CFG, new PktHandler(Internal_WritePeripheralConfig));
-      mhtPacketHandlers.Add((int)PRP_CMD_HP_READ_CFG, new PktHandler(Internal_ReadHopeConfig));
-      mhtPacketHandlers.Add((int)PRP_CMD_HP_WRITE_CFG, new PktHandler(Internal_WriteHopeConfig));
+      mhtPacketHandlers.Add(PRP_CMD_READ_CFG, new PktHandler(Internal_ReadPeripheralConfig));
+      mhtPacketHandlers.Add(PRP_CMD_WRITE_CFG, new PktHandler(Internal_WritePeripheralConfig));
+      mhtPacketHandlers.Add(PRP_CMD_HP_READ_CFG, new PktHandler(Internal_ReadHopeConfig));
+      mhtPacketHandlers.Add(PRP_CMD_HP_WRITE_CFG, new PktHandler(Internal_WriteHopeConfig));
 
       // Workshop peripheral commands
-      mhtPacketHandlers.Add((int)WPRP_CMD_SC_READ_CFG, new PktHandler(Internal_ReadSerialBoardConfig));
-      mhtPacketHandlers.Add((int)WPRP_CMD_SC_WRITE_CFG, new PktHandler(Internal_WriteSerialBoardConfig));
-      mhtPacketHandlers.Add((int)WPRP_CMD_HP_READ_CUST, new PktHandler(Internal_ReadHopeCust));
-      mhtPacketHandlers.Add((int)WPRP_CMD_HP_WRITE_CUST, new PktHandler(Internal_WriteHopeCust));
-      mhtPacketHandlers.Add((int)WPRP_CMD_FORWARD, new PktHandler(Internal_PeripheralForward));
+      mhtPacketHandlers.Add(WPRP_CMD_SC_READ_CFG, new PktHandler(Internal_ReadSerialBoardConfig));
+      mhtPacketHandlers.Add(WPRP_CMD_SC_WRITE_CFG, new PktHandler(Internal_WriteSerialBoardConfig));
+      mhtPacketHandlers.Add(WPRP_CMD_HP_READ_CUST, new PktHandler(Internal_ReadHopeCust));
+      mhtPacketHandlers.Add(WPRP_CMD_HP_WRITE_CUST, new PktHandler(Internal_WriteHopeCust));
+      mhtPacketHandlers.Add(WPRP_CMD_FORWARD, new PktHandler(Internal_PeripheralForward));
 
       // Link layer configuration
-      mhtPacketHandlers.Add((int)LL_CMD_READ_CFG, new PktHandler(Internal_LinkLayerReadConfig));
-      mhtPacketHandlers.Add((int)LL_CMD_WRITE_CFG, new PktHandler(Internal_LinkLayerWriteConfig));
-      mhtPacketHandlers.Add((int)LL_CMD_READ_GPRS_CFG, new PktHandler(Internal_LinkLayerReadGPRSConfig));
-      mhtPacketHandlers.Add((int)LL_CMD_WRITE_GPRS_CFG, new PktHandler(Internal_LinkLayerWriteGPRSConfig));
-      mhtPacketHandlers.Add((int)LL_CMD_READ_SMS_CFG, new PktHandler(Internal_LinkLayerReadSMSConfig));
-      mhtPacketHandlers.Add((int)LL_CMD_WRITE_SMS_CFG, new PktHandler(Internal_LinkLayerWriteSMSConfig));
+      mhtPacketHandlers.Add(LL_CMD_READ_CFG, new PktHandler(Internal_LinkLayerReadConfig));
+      mhtPacketHandlers.Add(LL_CMD_WRITE_CFG, new PktHandler(Internal_LinkLayerWriteConfig));
+      mhtPacketHandlers.Add(LL_CMD_READ_GPRS_CFG, new PktHandler(Internal_LinkLayerReadGPRSConfig));
+      mhtPacketHandlers.Add(LL_CMD_WRITE_GPRS_CFG, new PktHandler(Internal_LinkLayerWriteGPRSConfig));
+      mhtPacketHandlers.Add(LL_CMD_READ_SMS_CFG, new PktHandler(Internal_LinkLayerReadSMSConfig));
+      mhtPacketHandlers.Add(LL_CMD_WRITE_SMS_CFG, new PktHandler(Internal_LinkLayerWriteSMSConfig));
 
       // Network protocol configuration
-      mhtPacketHandlers.Add((int)PRT_CMD_READ_CFG, new PktHandler(Internal_ReadProtocolConfiguration));
-      mhtPacketHandlers.Add((int)PRT_CMD_WRITE_CFG, new PktHandler(Internal_WriteProtocolConfiguration));
-      mhtPacketHandlers.Add((int)PRT_CMD_READ_P2P_CFG, new PktHandler(Internal_ReadP2PConfiguration));
-      mhtPacketHandlers.Add((int)PRT_CMD_WRITE_P2P_CFG, new PktHandler(Internal_WriteP2PConfiguration));
-      mhtPacketHandlers.Add((int)PRT_CMD_READ_LEGACY, new PktHandler(Internal_ReadLegacySerialBoardAddress));
-      mhtPacketHandlers.Add((int)PRT_CMD_WRITE_LEGACY, new PktHandler(Internal_WriteLegacySerialBoardAddress));
+      mhtPacketHandlers.Add(PRT_CMD_READ_CFG, new PktHandler(Internal_ReadProtocolConfiguration));
+      mhtPacketHandlers.Add(PRT_CMD_WRITE_CFG, new PktHandler(Internal_WriteProtocolConfiguration));
+      mhtPacketHandlers.Add(PRT_CMD_READ_P2P_CFG, new PktHandler(Internal_ReadP2PConfiguration));
+      mhtPacketHandlers.Add(PRT_CMD_WRITE_P2P_CFG, new PktHandler(Internal_WriteP2PConfiguration));
+      mhtPacketHandlers.Add(PRT_CMD_READ_LEGACY, new PktHandler(Internal_ReadLegacySerialBoardAddress));
+      mhtPacketHandlers.Add(PRT_CMD_WRITE_LEGACY, new PktHandler(Internal_WriteLegacySerialBoardAddress));
 
       // Workshop commands
-      mhtPacketHandlers.Add((int)WPRT_CMD_READ_MASK, new PktHandler(Internal_ReadProtocolMask));
-      mhtPacketHandlers.Add((int)WPRT_CMD_WRITE_MASK, new PktHandler(Internal_WriteProtocolMask));
+      mhtPacketHandlers.Add(WPRT_CMD_READ_MASK, new PktHandler(Internal_ReadProtocolMask));
+      mhtPacketHandlers.Add(WPRT_CMD_WRITE_MASK, new PktHandler(Internal_WriteProtocolMask));
 
       // ECAN datalogger commands
-      mhtPacketHandlers.Add((int)WAPP_CMD_READ_ECAN_CFG, new PktHandler(Internal_ReadECANConfig));
-      mhtPacketHandlers.Add((int)WAPP_CMD_WRITE_ECAN_CFG, new PktHandler(Internal_WriteECANConfig));
+      mhtPacketHandlers.Add(WAPP_CMD_READ_ECAN_CFG, new PktHandler(Internal_ReadECANConfig));
+      mhtPacketHandlers.Add(WAPP_CMD_WRITE_ECAN_CFG, new PktHandler(Internal_WriteECANConfig));
 
       // Application layer commands
-      mhtPacketHandlers.Add((int)APP_CMD_READ_ADDRESS_BOOK, new PktHandler(Internal_ReadAddressBook));
-      mhtPacketHandlers.Add((int)APP_CMD_WRITE_ADDRESS_BOOK, new PktHandler(Internal_WriteAddressBook));
-      mhtPacketHandlers.Add((int)APP_CMD_TEST_ADDRESS_BOOK, new PktHandler(Internal_TestAddressBook));
+      mhtPacketHandlers.Add(APP_CMD_READ_ADDRESS_BOOK, new PktHandler(Internal_ReadAddressBook));
+      mhtPacketHandlers.Add(APP_CMD_WRITE_ADDRESS_BOOK, new PktHandler(Internal_WriteAddressBook));
+      mhtPacketHandlers.Add(APP_CMD_TEST_ADDRESS_BOOK, new PktHandler(Internal_TestAddressBook));
 
-      mhtPacketHandlers.Add((int)APP_CMD_SMS_READ_DIGITAL_ALARM_CONFIG, new PktHandler(Internal_ReadDigitalAlarmConfig));
-      mhtPacketHandlers.Add((int)APP_CMD_SMS_WRITE_DIGITAL_ALARM_CONFIG, new PktHandler(Internal_WriteDigitalAlarmConfig));
-      mhtPacketHandlers.Add((int)APP_CMD_SMS_READ_DIGITAL_ALARM_STATES, new PktHandler(Internal_ReadDigitalAlarmStates));
-      mhtPacketHandlers.Add((int)APP_CMD_SMS_READ_DIGITAL_CONTROL_OPTIONS, new PktHandler(Internal_ReadDigitalControlOptions));
-      mhtPacketHandlers.Add((int)APP_CMD_SMS_WRITE_DIGITAL_CONTROL_OPTIONS, new PktHandler(Internal_WriteDigitalControlOptions));
+      mhtPacketHandlers.Add(APP_CMD_SMS_READ_DIGITAL_ALARM_CONFIG, new PktHandler(Internal_ReadDigitalAlarmConfig));
+      mhtPacketHandlers.Add(APP_CMD_SMS_WRITE_DIGITAL_ALARM_CONFIG, new PktHandler(Internal_WriteDigitalAlarmConfig));
+      mhtPacketHandlers.Add(APP_CMD_SMS_READ_DIGITAL_ALARM_STATES, new PktHandler(Internal_ReadDigitalAlarmStates));
+      mhtPacketHandlers.Add(APP_CMD_SMS_READ_DIGITAL_CONTROL_OPTIONS, new PktHandler(Internal_ReadDigitalControlOptions));
+      mhtPacketHandlers.Add(APP_CMD_SMS_WRITE_DIGITAL_CONTROL_OPTIONS, new PktHandler(Internal_WriteDigitalControlOptions));
 
 
-      mhtPacketHandlers.Add((int)APP_CMD_SMS_READ_ANALOG_ALARM_CONFIG, new PktHandler(Internal_ReadAnalogAlarmConfig));
-      mhtPacketHandlers.Add((int)APP_CMD_SMS_WRITE_ANALOG_ALARM_CONFIG, new PktHandler(Internal_WriteAnalogAlarmConfig));
-      mhtPacketHandlers.Add((int)APP_CMD_SMS_READ_ANALOG_ALARM_STATES, new PktHandler(Internal_ReadAnalogAlarmStates));
-      mhtPacketHandlers.Add((int)APP_CMD_SMS_READ_ANALOG_CONTROL_OPTIONS, new PktHandler(Internal_ReadAnalogControlOptions));
-      mhtPacketHandlers.Add((int)APP_CMD_SMS_WRITE_ANALOG_CONTROL_OPTIONS, new PktHandler(Internal_WriteAnalogControlOptions));
+      mhtPacketHandlers.Add(APP_CMD_SMS_READ_ANALOG_ALARM_CONFIG, new PktHandler(Internal_ReadAnalogAlarmConfig));
+      mhtPacketHandlers.Add(APP_CMD_SMS_WRITE_ANALOG_ALARM_CONFIG, new PktHandler(Internal_WriteAnalogAlarmConfig));
+      mhtPacketHandlers.Add(APP_CMD_SMS_READ_ANALOG_ALARM_STATES, new PktHandler(Internal_ReadAnalogAlarmStates));
+      mhtPacketHandlers.Add(APP_CMD_SMS_READ_ANALOG_CONTROL_OPTIONS, new PktHandler(Internal_ReadAnalogControlOptions));
+      mhtPacketHandlers.Add(APP_CMD_SMS_WRITE_ANALOG_CONTROL_OPTIONS, new PktHandler(Internal_WriteAnalogControlOptions));
 
-      mhtPacketHandlers.Add((int)APP_CMD_SMS_READ_PULSECOUNT_ALARM_CONFIG, new PktHandler(Internal_ReadPulseCountAlarmConfig));
-      mhtPacketHandlers.Add((int)APP_CMD_SMS_WRITE_PULSECOUNT_ALARM_CONFIG, new PktHandler(Internal_WritePulseCountAlarmConfig));
-      mhtPacketHandlers.Add((int)APP_CMD_SMS_READ_PULSECOUNT_ALARM_STATES, new PktHandler(Internal_ReadPulseCountAlarmStates));
+      mhtPacketHandlers.Add(APP_CMD_SMS_READ_PULSECOUNT_ALARM_CONFIG, new PktHandler(Internal_ReadPulseCountAlarmConfig));
+      mhtPacketHandlers.Add(APP_CMD_SMS_WRITE_PULSECOUNT_ALARM_CONFIG, new PktHandler(Internal_WritePulseCountAlarmConfig));
+      mhtPacketHandlers.Add(APP_CMD_SMS_READ_PULSECOUNT_ALARM_STATES, new PktHandler(Internal_ReadPulseCountAlarmStates));
 
-      mhtPacketHandlers.Add((int)APP_CMD_SMS_READ_CONTROL_PROGRAM_NAME, new PktHandler(Internal_ReadControlProgramName));
-      mhtPacketHandlers.Add((int)APP_CMD_SMS_WRITE_CONTROL_PROGRAM_NAME, new PktHandler(Internal_WriteControlProgramName));
-      mhtPacketHandlers.Add((int)APP_CMD_SMS_READ_CONTROL_PROGRAM_CONFIG, new PktHandler(Internal_ReadControlProgramConfig));
-      mhtPacketHandlers.Add((int)APP_CMD_SMS_WRITE_CONTROL_PROGRAM_CONFIG, new PktHandler(Internal_WriteControlProgramConfig));
-      mhtPacketHandlers.Add((int)APP_CMD_SMS_READ_CONTROL_PROGRAM_STATES, new PktHandler(Internal_ReadControlProgramStates));
+      mhtPacketHandlers.Add(APP_CMD_SMS_READ_CONTROL_PROGRAM_NAME, new PktHandler(Internal_ReadControlProgramName));
+      mhtPacketHandlers.Add(APP_CMD_SMS_WRITE_CONTROL_PROGRAM_NAME, new PktHandler(Internal_WriteControlProgramName));
+      mhtPacketHandlers.Add(APP_CMD_SMS_READ_CONTROL_PROGRAM_CONFIG, new PktHandler(Internal_ReadControlProgramConfig));
+      mhtPacketHandlers.Add(APP_CMD_SMS_WRITE_CONTROL_PROGRAM_CONFIG, new PktHandler(Internal_WriteControlProgramConfig));
+      mhtPacketHandlers.Add(APP_CMD_SMS_READ_CONTROL_PROGRAM_STATES, new PktHandler(Internal_ReadControlProgramStates));
 
-      mhtPacketHandlers.Add((int)APP_CMD_READ_P2PMODE_CONFIGURATION, new PktHandler(Internal_ReadP2PModeConfiguration));
-      mhtPacketHandlers.Add((int)APP_CMD_WRITE_P2PMODE_CONFIGURATION, new PktHandler(Internal_WriteP2PModeConfiguration));
+      mhtPacketHandlers.Add(APP_CMD_READ_P2PMODE_CONFIGURATION, new PktHandler(Internal_ReadP2PModeConfiguration));
+      mhtPacketHandlers.Add(APP_CMD_WRITE_P2PMODE_CONFIGURATION, new PktHandler(Internal_WriteP2PModeConfiguration));
     }
 
     public bool OpenSerialPort(string serialPort)

@@ -163,7 +163,7 @@ namespace PelnoNor
         private void Internal_ReadDataLoggingByPeriod(byte[] packet)
         {
             //58 06 37 ff FF 3C FE FD 34 83 05 FF 04 6C BF 01 00 00 02 00 12 00 00 00 02 00 07 00 00 00 00 00 0E 00 00 C9 D3 00 00 00 02 00 19 00 00 D9 7A 06 00 FF 00 CF 
-            int dataLength = packet[POS_LENHI] * 256 + (int)packet[POS_LENLO];
+            int dataLength = packet[POS_LENHI] * 256 + packet[POS_LENLO];
 
             int bptr = POS_MSG_START;
 
@@ -197,7 +197,7 @@ namespace PelnoNor
         private void Internal_ReadDataLoggingContinue(byte[] packet)
         {
             //58 06 37 ff 05 0f fe fd 34 86 05 ff 1f 6c bf 01 00 00 02 00 0a 00 00 00 02 00 07 00 00 00 00 00 00 00 00 d9 7a fb 29 00 00 00 00 00 00 00 00 2e 6e 06 00 00 ab 
-            int dataLength = packet[POS_LENHI] * 256 + (int)packet[POS_LENLO]; 
+            int dataLength = packet[POS_LENHI] * 256 + packet[POS_LENLO]; 
 
             int bptr = POS_MSG_START;
 
@@ -367,10 +367,10 @@ namespace PelnoNor
             // carries an empty array.
             if (channelFlags == 0)  //read 
             {
-                int packetLength = (int)packet[POS_LENHI] * 256 + packet[POS_LENLO];
+                int packetLength = packet[POS_LENHI] * 256 + packet[POS_LENLO];
                 // The payload length is taken over the 3 bytes that come before the forwarded
                 // data. What remains is clamped to the bytes actually received.
-                int peripheralLength = ClampToPacket(packet, bptr, (int)packetLength - 3);  //flags and addr removed
+                int peripheralLength = ClampToPacket(packet, bptr, packetLength - 3);  //flags and addr removed
                 hexPacket = new byte[peripheralLength];
                 for (int i = 0; i < peripheralLength; i++)
                     hexPacket[i] = packet[bptr++];
@@ -489,7 +489,7 @@ namespace PelnoNor
         {
             // The 2 header bytes are excluded from the low length byte. The remaining
             // configuration block is passed on raw for the subscriber to decode.
-            int dataLength = ClampToPacket(packet, POS_MSG_START, (int)packet[POS_LENLO] - 2);
+            int dataLength = ClampToPacket(packet, POS_MSG_START, packet[POS_LENLO] - 2);
 
             byte[] newData = new byte[0];
             if (dataLength > 0)
@@ -679,7 +679,7 @@ namespace PelnoNor
         {
             // Works the same way as the link-layer read: the 2 header bytes are dropped, the
             // length is clamped to the received bytes, and the block is forwarded raw.
-            int fixupData = ClampToPacket(packet, POS_MSG_START, (int)packet[POS_LENLO] - 2);
+            int fixupData = ClampToPacket(packet, POS_MSG_START, packet[POS_LENLO] - 2);
 
             byte[] newData = new byte[0];
             if (fixupData > 0)

@@ -644,11 +644,11 @@ namespace PelnoNor
         {
             // Only the low two bits are kept, so 5 becomes 1 and 4 becomes 0; the valid range here
             // is 0 to 3.
-            byte validmode = (byte)(mode & (byte)0x03);
+            byte validmode = (byte)(mode & 0x03);
             
             // Masking with 0x03 keeps the mode parameter valid - or reverts it to 0 if a rogue value supplied
             BuildPacketStart(WPRP_CMD_SC_WRITE_CFG);
-            _packetBuffer[_pktPos++] = (byte)(validmode);
+            _packetBuffer[_pktPos++] = validmode;
 
             BuildPacketSend();
         }
@@ -666,7 +666,7 @@ namespace PelnoNor
         public void SendWriteHopeCust(byte CustNum)
         {
             BuildPacketStart(WPRP_CMD_HP_WRITE_CUST);
-            _packetBuffer[_pktPos++] = (byte)(CustNum);
+            _packetBuffer[_pktPos++] = CustNum;
             BuildPacketSendWithTimeout(MAX_RTUNAME); 
         }
 

@@ -58,7 +58,7 @@ namespace PelnoNor.INI
    	 {
    	 	String str = IniReadValue(Section, Key, INI_DEFAULT);
    	 	if (str.CompareTo(INI_DEFAULT) == 0) return Def;
-   	 	else return (ulong) ulong.Parse(str); 
+   	 	else return ulong.Parse(str); 
    	 } 
    	     
    	 /// <summary>
