@@ -23,19 +23,19 @@ public class ByteListHelper
         /// </summary>
         public static List<byte> SubByteList(List<byte> bytelist, int startIndex, int length)
         {
-            List<byte> x = new List<byte>();
-            x.Clear();
+            List<byte> subList = new List<byte>();
+            subList.Clear();
 
             /* write it delimited by the startindex */
             if (bytelist.Count > 0 && startIndex < bytelist.Count && bytelist.Count > length)
             {
-                x.AddRange(bytelist);
-                x.RemoveRange(0, startIndex);
+                subList.AddRange(bytelist);
+                subList.RemoveRange(0, startIndex);
 
                 /* remove anything after length  */
-                if(x.Count > length)
+                if(subList.Count > length)
                 {
-                    x.RemoveRange(length, x.Count - length);
+                    subList.RemoveRange(length, subList.Count - length);
                 }
 
             }
@@ -49,11 +49,11 @@ public class ByteListHelper
                 }
                 else
                 {
-                    x.AddRange(bytelist.GetRange(startIndex, bytelist.Count - startIndex));
+                    subList.AddRange(bytelist.GetRange(startIndex, bytelist.Count - startIndex));
                 }
             }
             
-            return x;
+            return subList;
         }
 
         

@@ -108,9 +108,9 @@ namespace PelnoNor
     private enum WeekNumber
     {
       First = 1,
-      Seconds = 2,
+      Second = 2,
       Third = 3,
-      Forth = 4,
+      Fourth = 4,
       Last = 5
     }
   }

@@ -560,7 +560,7 @@ namespace PelnoNor
                     roam = packet[bptr++];
                     // The fields must be read in this order: APN, then user, then password, each
                     // with its own maximum width, because each read advances bptr.
-                    apn = PacketExtractString(ref packet, ref bptr, MAX_POINTNAME);
+                    apn = PacketExtractString(ref packet, ref bptr, 32);
                     apnUser = PacketExtractString(ref packet, ref bptr, 20);
                     apnPwd = PacketExtractString(ref packet, ref bptr, 20);
                 }
@@ -611,7 +611,7 @@ namespace PelnoNor
                 // keep the "Unused" defaults.
                 if (packet.Length > 37)
                 {
-                    name1 = PacketExtractString(ref packet, ref bptr, MAX_ADDRESSBOOK_ENTRIES);
+                    name1 = PacketExtractString(ref packet, ref bptr, 10);
                     // The 64-bit account number is passed on as decimal text, so the event
                     // delivers strings in both the entry and the placeholder case.
                     accnt1 = PacketExtractUInt64(ref packet, ref bptr).ToString();

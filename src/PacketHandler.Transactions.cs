@@ -596,7 +596,7 @@ namespace PelnoNor
             // May contain the system name, which must be read from flash.  As flash write enable/erase is required for this
             // operation, it can introduce a delay of around 50 to 100 ms.
 
-            BuildPacketSendWithTimeout(MAX_RTUNAME);
+            BuildPacketSendWithTimeout(EXTENDED_TIMEOUT);
         }
 
         public void SendWriteHopeConfig( byte Power, byte Sequence,
@@ -611,7 +611,7 @@ namespace PelnoNor
             _packetBuffer[_pktPos++] = RadioNum;
 
             // Uses the extended timeout like the read above.
-            BuildPacketSendWithTimeout(MAX_RTUNAME);
+            BuildPacketSendWithTimeout(EXTENDED_TIMEOUT);
         }
 
         /* Transaction Functions - Peripheral Forwarding */
@@ -658,16 +658,16 @@ namespace PelnoNor
         public void SendReadHopeCust()
         {
            BuildPacketStart(WPRP_CMD_HP_READ_CUST);
-           // Sent with the same MAX_RTUNAME based timeout as the other radio configuration
+           // Sent with the same extended timeout as the other radio configuration
            // commands.
-           BuildPacketSendWithTimeout(MAX_RTUNAME);
+           BuildPacketSendWithTimeout(EXTENDED_TIMEOUT);
         }
 
         public void SendWriteHopeCust(byte CustNum)
         {
             BuildPacketStart(WPRP_CMD_HP_WRITE_CUST);
             _packetBuffer[_pktPos++] = CustNum;
-            BuildPacketSendWithTimeout(MAX_RTUNAME); 
+            BuildPacketSendWithTimeout(EXTENDED_TIMEOUT); 
         }
 
         /* Transaction Functions - Link Layer related */
@@ -718,9 +718,9 @@ namespace PelnoNor
             BuildPacketAddUInt16(TCPPort);
             _packetBuffer[_pktPos++] = pdpAuthMode;
 
-            // The PDP address shares the MAX_POINTNAME limit, while the username and password are
-            // each limited to 20.
-            BuildPacketAddString(pdpAddress, MAX_POINTNAME);
+            // The PDP address is limited to 32, and the username and password are each limited
+            // to 20.
+            BuildPacketAddString(pdpAddress, 32);
             BuildPacketAddString(username, 20);
             BuildPacketAddString(password, 20);
 
@@ -757,8 +757,8 @@ namespace PelnoNor
             if (balanceMsg == "Unused")
                 balanceMsg = "";
 
-            // The length limit passed for the balance message is MAX_ADDRESSBOOK_ENTRIES.
-            BuildPacketAddString(balanceMsg, MAX_ADDRESSBOOK_ENTRIES);
+            // The balance message takes a 10-byte field.
+            BuildPacketAddString(balanceMsg, 10);
 
             // The balance number is sent only when a balance message is present. With no message,
             // or when the number does not parse as UInt64, eight zero bytes are sent.

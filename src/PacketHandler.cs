@@ -64,6 +64,9 @@ namespace PelnoNor
 		// Some Constants
 		private const int VER_NO = 1;
 		private const int TIME_TO_LIVE = 5;
+		// Reply timeouts in 100 ms timer ticks
+		private const int DEFAULT_TIMEOUT = 10;
+		private const int EXTENDED_TIMEOUT = 50;
 
 		// System Packets
 		private const int SYS_CMD_HELLO =		0;
@@ -286,8 +289,7 @@ namespace PelnoNor
 
 		private bool AddToPacketQueue(byte[] packet)
 		{
-			// The default timeout is 10, the value of MAX_ADDRESSBOOK_ENTRIES.
-			return AddToPacketQueue(packet, MAX_ADDRESSBOOK_ENTRIES, null);
+			return AddToPacketQueue(packet, DEFAULT_TIMEOUT, null);
 		}
 
 		// Write next packet to serial port
@@ -329,7 +331,7 @@ namespace PelnoNor
 				if(mTimeout == 0)
 				{
 					mPortState = PortState.DELAY;
-					mTimeout = MAX_ADDRESSBOOK_ENTRIES;
+					mTimeout = DEFAULT_TIMEOUT;
 				}
 			}
 			catch(System.IO.IOException)
@@ -363,8 +365,8 @@ namespace PelnoNor
 				_packetBuffer[POS_DEST_ADDR+i] = 0xFF;
 
 			_packetBuffer[POS_ERROR_FLAGS] = 0;
-			// Delivery flags byte is 50, the value of MAX_RTUNAME.
-			_packetBuffer[POS_DELIVERY_FLAGS] = MAX_RTUNAME;
+			// Delivery flags byte is always 50.
+			_packetBuffer[POS_DELIVERY_FLAGS] = 50;
 
 			// Sequence number is one byte per packet and is bumped after each packet is built.
 			_packetBuffer[POS_SEQNO] = mSeqNo;
@@ -392,7 +394,7 @@ namespace PelnoNor
 		// Add length and crc, add to packet queue
 		private void BuildPacketSend()
 		{
-			BuildPacketSendData(null, MAX_ADDRESSBOOK_ENTRIES);
+			BuildPacketSendData(null, DEFAULT_TIMEOUT);
 		}
 
 		private void BuildPacketSendWithTimeout(int timeout)
@@ -402,7 +404,7 @@ namespace PelnoNor
 
 		private void BuildPacketSendWithUserData(object userData)
 		{
-			BuildPacketSendData(userData, MAX_ADDRESSBOOK_ENTRIES);
+			BuildPacketSendData(userData, DEFAULT_TIMEOUT);
 		}
 
 		private void BuildPacketSendData(object userData, int timeout)
@@ -535,7 +537,7 @@ namespace PelnoNor
 
 			int	bcdValue = 0;
 
-			int testnum = 8;
+			int bytesLeft = 8;
 
 			// Pack higher and lower nibbles into BCD
 			for(int i=0; i<str.Length; i++)
@@ -572,7 +574,7 @@ namespace PelnoNor
 					partial = false;
 					_packetBuffer[_pktPos++] = (byte)bcdValue;
 					octetStr = "";
-					testnum--;
+					bytesLeft--;
 				}
 			}
 
@@ -582,12 +584,12 @@ namespace PelnoNor
 				octetStr += 'F';
 				bcdValue = int.Parse(octetStr, System.Globalization.NumberStyles.HexNumber);
 				_packetBuffer[_pktPos++] = (byte)bcdValue;
-				testnum--;
+				bytesLeft--;
 			}
 
 			// Skips over the 0xFF bytes not yet consumed, so _pktPos always ends 8 bytes past the
 			// start. In the example above, 3 bytes are written and 5 are skipped.
-			_pktPos += testnum;
+			_pktPos += bytesLeft;
 		}
 
 		// Convert from .NET.System.DayOfWeek value to Microsoft SMS Protocol

@@ -35,7 +35,7 @@ namespace PelnoNor.INI
    	 { 
    	 	// Values longer than MAX_SIZE - 1 characters come back cut off.
    	 	StringBuilder temp = new StringBuilder(MAX_SIZE); 
-        int i = GetPrivateProfileString(Section, Key, Def, temp, MAX_SIZE, _path); 
+        GetPrivateProfileString(Section, Key, Def, temp, MAX_SIZE, _path); 
         return temp.ToString(); 
    	 } 
    	    
