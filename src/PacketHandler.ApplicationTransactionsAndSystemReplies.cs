@@ -570,10 +570,10 @@ namespace PelnoNor
                 pktPos++;
                 position = packet[pktPos++];
 
-                // The length is read as two big-endian bytes, high byte at POS_LENLO - 1. Items
+                // The length is read as two big-endian bytes, high byte at POS_LENHI. Items
                 // are capped both by that length less 5 and by the bytes left in the buffer, and
                 // floored at zero, so a short or inconsistent packet never reads past the end.
-                int packetLength = (packet[POS_LENLO - 1] * 0x100) + packet[POS_LENLO];
+                int packetLength = (packet[POS_LENHI] * 0x100) + packet[POS_LENLO];
                 int numItems = Math.Max(0, Math.Min(packetLength - 5, packet.Length - pktPos));
                 errorLogItems = new Byte[numItems];
                 // Store error log items

@@ -107,9 +107,9 @@ namespace PelnoNor
                     values[loop] = ((packet[index] & bv) != 0);
                     bv *= 2;
                     // Bits are read least significant first, one flag per bit; when the mask
-                    // reaches WSYS_CMD_SET_RUN_HRS the mask returns to one and reading moves to
-                    // the next packet byte, so the packing depends on that constant's value.
-                    if (bv == WSYS_CMD_SET_RUN_HRS)
+                    // passes the top bit it returns to one and reading moves to the next packet
+                    // byte.
+                    if (bv == 0x100)
                     {
                         bv = 1;
                         index++;
@@ -240,8 +240,8 @@ namespace PelnoNor
                     cnt--;
                     bv *= 2;
                     // Same bit walk as the input reader: lowest bit first, next byte once the mask
-                    // reaches WSYS_CMD_SET_RUN_HRS.
-                    if (bv == WSYS_CMD_SET_RUN_HRS)
+                    // passes the top bit.
+                    if (bv == 0x100)
                     {
                         bv = 1;
                         index++;
